@@ -1,0 +1,360 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using RoR2;
+using SteveSurvivor;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace Example
+{
+    // Does the loader's and the game's part around the plugin: loads it, starts a run, feeds input
+    // frame by frame and prints what a player would see.
+    public class ExampleHost : IDisposable
+    {
+        readonly string gameDir, survivor;
+        readonly bool riskOfOptions;
+        readonly TextWriter output;
+        public BaseUnityPlugin Plugin;
+        public bool Done;
+
+        public ExampleHost(string gameDir, string survivor, bool riskOfOptions, TextWriter output)
+        {
+            this.gameDir = gameDir; this.survivor = survivor; this.riskOfOptions = riskOfOptions; this.output = output;
+            // The log already goes to the console; any other writer gets a copy.
+            if (!ReferenceEquals(output, Console.Out)) ManualLogSource.Logged += OnLog;
+        }
+
+        void OnLog(string level, string source, string text) => output.WriteLine("[" + level + ":" + source + "] " + text);
+
+        public void Dispose()
+        {
+            ManualLogSource.Logged -= OnLog;
+            try { HostGame.EndRun(); } catch (Exception e) { output.WriteLine("error: " + e.Message); }
+            HostLoop.Reset();
+        }
+
+        public static string Dir => Path.GetDirectoryName(typeof(ExampleHost).Assembly.Location);
+
+        public void Start()
+        {
+            Screen.width = 1280; Screen.height = 720;
+            NetworkServer.active = true; NetworkClient.active = true;
+            // An installed mod is loaded by the loader before the plugin that looks it up.
+            var roo = Path.Combine(Dir, "RiskOfOptions.dll");
+            if (riskOfOptions && File.Exists(roo)) Assembly.LoadFrom(roo);
+
+            var dll = Path.Combine(Dir, "SteveSurvivor.dll");
+            var type = Assembly.LoadFrom(dll).GetTypes()
+                .First(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
+            var meta = type.GetCustomAttribute<BepInPlugin>();
+            Paths.ConfigPath = Path.Combine(gameDir, "BepInEx", "config");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Chainloader.Pending.Info = new PluginInfo { Location = dll, Metadata = meta };
+            Chainloader.Pending.Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
+            Chainloader.Pending.Logger = new ManualLogSource(meta.Name);
+            Plugin = (BaseUnityPlugin)new GameObject(meta.Name).AddComponent(type);
+
+            HostGame.StartRun(survivor);
+        }
+
+        public CharacterBody Body => HostGame.LocalPlayer && HostGame.LocalPlayer.master ? HostGame.LocalPlayer.master.GetBody() : null;
+
+        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        static string N(float f) => f.ToString("0.##", CultureInfo.InvariantCulture);
+        static string V(Vector3 v) => N(v.x) + " " + N(v.y) + " " + N(v.z);
+        static Vector3 V3(string[] a, int i) => new Vector3(F(a[i]), F(a[i + 1]), F(a[i + 2]));
+        static KeyCode Key(string s) =>
+            s.Length == 1 && char.IsDigit(s[0]) ? KeyCode.Alpha0 + (s[0] - '0') : (KeyCode)Enum.Parse(typeof(KeyCode), s, true);
+        Rewired.Player InputPlayer => HostGame.LocalPlayer.networkUser.localUser.inputPlayer;
+
+        public void Frames(float seconds)
+        {
+            for (int i = Mathf.Max(1, Mathf.RoundToInt(seconds / 0.02f)); i > 0; i--) HostLoop.Frame();
+        }
+
+        // Runs one command line; errors are printed and the host goes on.
+        public void Run(string commandLine)
+        {
+            var a = commandLine.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0) return;
+            try
+            {
+                switch (a[0].ToLowerInvariant())
+                {
+                    case "wait": Frames(F(a[1])); break;
+                    case "key": Input.SetKey(Key(a[1]), true); HostLoop.Frame(); Input.SetKey(Key(a[1]), false); break;
+                    case "hold": Input.SetKey(Key(a[1]), true); break;
+                    case "release" when Enum.TryParse<KeyCode>(a[1], true, out _):
+                        Input.SetKey(Key(a[1]), false); break;
+                    case "press": InputPlayer.SetButton(a[1], true); break;
+                    case "release": InputPlayer.SetButton(a[1], false); break;
+                    case "tap": InputPlayer.SetButton(a[1], true); HostLoop.Frame(); InputPlayer.SetButton(a[1], false); break;
+                    case "move": HostGame.Move = new Vector2(F(a[1]), F(a[2])); break;
+                    case "aim": HostGame.Aim = V3(a, 1).normalized; break;
+                    case "aimat":
+                        var b = Body;
+                        var from = b.inputBank ? b.inputBank.aimOrigin : b.aimOrigin;
+                        HostGame.Aim = (V3(a, 1) - from).normalized;
+                        break;
+                    case "mouse": Mouse(F(a[1]), F(a[2])); break;
+                    case "click":
+                        bool shift = a.Contains("shift");
+                        Mouse(F(a[1]), F(a[2]));
+                        HostLoop.Click(new Vector2(F(a[1]), F(a[2])), a.Contains("right") ? 1 : 0, shift);
+                        if (shift) Input.SetKey(KeyCode.LeftShift, true);
+                        HostLoop.Frame();
+                        if (shift) Input.SetKey(KeyCode.LeftShift, false);
+                        break;
+                    case "scroll": Input.SetScroll(F(a[1])); HostLoop.Frame(); break;
+                    case "tp": TeleportHelper.TeleportBody(Body, V3(a, 1)); break;
+                    case "spawn":
+                        var s = HostGame.SpawnBody(a[1], V3(a, 2));
+                        output.WriteLine(s ? "spawned " + s.name + " at " + V(s.transform.position) : "error: cannot spawn " + a[1]);
+                        break;
+                    case "stage": HostGame.NextStage(); break;
+                    case "survivors": Survivors(); break;
+                    case "state": State(); break;
+                    case "screen": Screen_(); break;
+                    case "options": Options(null); break;
+                    case "option": Options(string.Join(" ", a.Skip(1))); break;
+                    case "quit": Done = true; break;
+                    default: output.WriteLine("error: unknown command '" + a[0] + "'"); break;
+                }
+            }
+            catch (Exception e)
+            {
+                if (e is TargetInvocationException && e.InnerException != null) e = e.InnerException;
+                output.WriteLine("error: " + a[0] + ": " + e.GetType().Name + ": " + e.Message);
+            }
+        }
+
+        // GUI space has its origin top-left; Input.mousePosition is in screen pixels from the bottom-left.
+        static void Mouse(float x, float y) => Input.mousePosition = new Vector3(x, Screen.height - y, 0f);
+
+        static string Tex(Texture t) => t ? t.width + "x" + t.height : "none";
+
+        void Survivors()
+        {
+            foreach (var def in SurvivorCatalog.allSurvivorDefs)
+            {
+                var body = def.bodyPrefab ? def.bodyPrefab.GetComponent<CharacterBody>() : null;
+                output.WriteLine("survivor " + Language.GetString(def.displayNameToken)
+                    + " | " + (body ? Language.GetString(body.subtitleNameToken) : "")
+                    + " | colour " + N(def.primaryColor.r) + " " + N(def.primaryColor.g) + " " + N(def.primaryColor.b)
+                    + " | portrait " + Tex(body ? body.portraitIcon : null));
+                output.WriteLine("  description: " + Language.GetString(def.descriptionToken).Replace("\n", "\n    "));
+                var sl = def.bodyPrefab ? def.bodyPrefab.GetComponent<SkillLocator>() : null;
+                if (!sl) continue;
+                var slots = new[] { ("primary", sl.primary), ("secondary", sl.secondary), ("utility", sl.utility), ("special", sl.special) };
+                foreach (var (slot, gs) in slots)
+                {
+                    var sd = gs ? gs.skillDef : null;
+                    if (!sd) { output.WriteLine("  " + slot + ": none"); continue; }
+                    output.WriteLine("  " + slot + ": " + Language.GetString(sd.skillNameToken) + " | icon " + Tex(sd.icon ? sd.icon.texture : null));
+                    output.WriteLine("    " + Language.GetString(sd.skillDescriptionToken));
+                }
+            }
+        }
+
+        static string Stack(McStack st) =>
+            (st.Item != null ? st.Item.key : "#" + st.id) + " x" + st.count + (st.Enchanted ? " [" + st.ench + "]" : "");
+
+        static readonly string[] ScreenKinds = { "none", "inventory", "crafting", "furnace", "smoker", "enchanting", "anvil" };
+        static readonly string[] ArmorSlots = { "helmet", "chest", "legs", "boots" };
+
+        [DllImport("winmm.dll")] static extern int winmm_take_played(byte[] buffer, int size);
+
+        void State()
+        {
+            var body = Body;
+            if (!body) { output.WriteLine("player: no body"); }
+            else
+            {
+                var hc = body.healthComponent;
+                output.WriteLine("player " + body.name + " pos " + V(body.transform.position)
+                    + " health " + N(hc ? hc.health : 0) + "/" + N(hc ? hc.fullHealth : 0) + (hc && !hc.alive ? " dead" : "")
+                    + " armor " + N(body.armor) + " moveSpeed " + N(body.moveSpeed) + " level " + N(body.level));
+                var inv = body.master ? body.master.GetComponent<SteveInventory>() : null;
+                var ctrl = body.GetComponent<SteveController>();
+                if (inv)
+                {
+                    output.WriteLine("food " + inv.food + " saturation " + N(inv.saturation) + " xp level " + inv.xpLevel
+                        + " points " + N(inv.xpPoints) + "/" + inv.XpToNext + " selected " + inv.selected);
+                    for (int i = 0; i < SteveInventory.Size; i++)
+                        if (!inv.slots[i].Empty) output.WriteLine("slot " + i + " " + Stack(inv.slots[i]));
+                    for (int i = 0; i < 4; i++)
+                        if (!inv.armor[i].Empty) output.WriteLine("armor " + ArmorSlots[i] + " " + Stack(inv.armor[i]));
+                    if (!inv.offhand.Empty) output.WriteLine("offhand " + Stack(inv.offhand));
+                    if (!inv.cursor.Empty) output.WriteLine("cursor " + Stack(inv.cursor));
+                }
+                if (ctrl)
+                {
+                    var flags = new[] { ("eating", ctrl.eating), ("sneaking", ctrl.sneaking), ("blocking", ctrl.blocking),
+                        ("gliding", ctrl.gliding), ("sleeping", ctrl.sleeping), ("noSprint", ctrl.noSprint) }
+                        .Where(f => f.Item2).Select(f => f.Item1);
+                    output.WriteLine("screen " + (ctrl.uiKind < ScreenKinds.Length ? ScreenKinds[ctrl.uiKind] : ctrl.uiKind.ToString())
+                        + " held " + (McItems.Get(ctrl.heldId)?.key ?? "none") + " " + string.Join(" ", flags));
+                }
+            }
+
+            // Placed blocks are the world-layer objects SteveBlocks builds; the registry gives their key.
+            var here = body ? body.transform.position : Vector3.zero;
+            var blocks = UnityEngine.Object.FindObjectsOfType<BoxCollider>().Where(c => c.gameObject.name.StartsWith("SteveBlock_"))
+                .Select(c => SteveBlocks.Cell(c.transform.position)).Distinct().ToList();
+            var near = blocks.Where(c => (SteveBlocks.Center(c) - here).magnitude <= 32f)
+                .OrderBy(c => (SteveBlocks.Center(c) - here).sqrMagnitude).ToList();
+            output.WriteLine("blocks " + blocks.Count + " near " + near.Count);
+            foreach (var c in near)
+                output.WriteLine("block " + c.x + " " + c.y + " " + c.z + " " + (McItems.Get(SteveBlocks.At(c))?.key ?? "?"));
+
+            foreach (var d in UnityEngine.Object.FindObjectsOfType<SteveDropEntity>())
+                output.WriteLine("drop " + (McItems.Get(d.item)?.key ?? "#" + d.item) + " x" + d.count + " at " + V(d.transform.position) + (d.stuck ? " stuck" : ""));
+
+            foreach (var other in UnityEngine.Object.FindObjectsOfType<CharacterBody>())
+            {
+                if (other == body) continue;
+                var hc = other.healthComponent;
+                var line = "body " + other.name + " team " + (other.teamComponent ? other.teamComponent.teamIndex.ToString() : "?")
+                    + " health " + N(hc ? hc.health : 0) + "/" + N(hc ? hc.fullHealth : 0) + " pos " + V(other.transform.position);
+                var mob = other.GetComponent<McMob>();
+                if (mob) line += " mob " + mob.kind + (mob.tamed ? " tamed" : "") + (mob.sitting ? " sitting" : "") + (mob.angry ? " angry" : "");
+                output.WriteLine(line);
+            }
+
+            try
+            {
+                var buf = new byte[1 << 16];
+                var n = winmm_take_played(buf, buf.Length);
+                foreach (var s in Encoding.UTF8.GetString(buf, 0, Mathf.Clamp(n, 0, buf.Length)).Split('\n'))
+                    if (s.Trim().Length > 0) output.WriteLine("sound " + Path.GetFileName(s.Trim()));
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { }
+        }
+
+        // Bitmap-font glyph advance, as the GUI code lays text out (in font pixels).
+        static int Advance(char ch) => "i.,:!l".IndexOf(ch) >= 0 ? 3 : ch == ' ' ? 4 : 6;
+
+        void Screen_()
+        {
+            var lines = new List<(bool text, string what, Rect r, Color c)>();
+            foreach (var d in GUI.Drawn)
+            {
+                if (d.texture == null || !d.texture.EndsWith("font_ascii.png"))
+                {
+                    lines.Add((false, d.texture, d.rect, d.color));
+                    continue;
+                }
+                // 16x16 grid, rows counted from the top; texCoords y counts from the bottom.
+                int col = Mathf.RoundToInt(d.texCoords.x * 16f), row = 15 - Mathf.RoundToInt(d.texCoords.y * 16f);
+                char ch = (char)Mathf.Clamp(row * 16 + col, 0, 255);
+                float s = d.rect.height / 8f;
+                if (lines.Count > 0 && lines[^1].text && lines[^1].c == d.color && Mathf.Abs(lines[^1].r.y - d.rect.y) < 0.01f
+                    && Mathf.Abs(lines[^1].r.height - d.rect.height) < 0.01f)
+                {
+                    var last = lines[^1];
+                    float gap = d.rect.x - (last.r.x + last.r.width - 8f * s + Advance(last.what[^1]) * s);
+                    int spaces = Mathf.RoundToInt(gap / (4f * s));
+                    if (gap > -0.5f && spaces <= 3)
+                    {
+                        lines[^1] = (true, last.what + new string(' ', Mathf.Max(0, spaces)) + ch,
+                            new Rect(last.r.x, last.r.y, d.rect.x + d.rect.width - last.r.x, d.rect.height), last.c);
+                        continue;
+                    }
+                }
+                lines.Add((true, ch.ToString(), d.rect, d.color));
+            }
+            for (int i = 0; i < lines.Count; i++)
+            {
+                var (text, what, r, c) = lines[i];
+                if (!text) { output.WriteLine(what + " " + N(r.x) + " " + N(r.y) + " " + N(r.width) + " " + N(r.height)); continue; }
+                // A shadow is the same words one font pixel down-right, drawn just before them.
+                float s = r.height / 8f;
+                if (i + 1 < lines.Count && lines[i + 1].text && lines[i + 1].what == what
+                    && Mathf.Abs(lines[i + 1].r.x + s - r.x) < 0.01f && Mathf.Abs(lines[i + 1].r.y + s - r.y) < 0.01f) continue;
+                output.WriteLine("text \"" + what + "\" " + N(r.x) + " " + N(r.y) + " size " + N(s));
+            }
+        }
+
+        // Risk of Options: what the plugin registered with ModSettingsManager, read by reflection
+        // (the mod is optional and loaded only at run time).
+        void Options(string press)
+        {
+            var manager = AppDomain.CurrentDomain.GetAssemblies().Select(x => x.GetType("RiskOfOptions.ModSettingsManager")).FirstOrDefault(t => t != null);
+            if (manager == null) { output.WriteLine("error: Risk of Options is not installed"); return; }
+            var baseOption = manager.Assembly.GetType("RiskOfOptions.Options.BaseOption");
+            var options = new List<object>();
+            var descriptions = new List<string>();
+            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
+            foreach (var m in manager.GetFields(all).Cast<MemberInfo>().Concat(manager.GetProperties(all).Where(p => p.GetIndexParameters().Length == 0)))
+            {
+                object v = m is FieldInfo f ? f.GetValue(null) : ((PropertyInfo)m).GetValue(null);
+                Collect(v, baseOption, options, m.Name.IndexOf("escription", StringComparison.OrdinalIgnoreCase) >= 0 ? descriptions : null, 0);
+            }
+            options = options.Distinct().ToList();
+            if (press == null)
+            {
+                foreach (var d in descriptions.Distinct()) output.WriteLine("description " + d);
+                foreach (var o in options) output.WriteLine(o.GetType().Name + " " + OptionName(o));
+                return;
+            }
+            var button = options.FirstOrDefault(o => o.GetType().Name == "GenericButtonOption"
+                && (OptionName(o) == press || OptionName(o).EndsWith("/" + press)));
+            var action = button == null ? null : Members(button).Select(x => x.value).OfType<Delegate>().FirstOrDefault();
+            if (action == null) { output.WriteLine("error: no button '" + press + "'"); return; }
+            action.DynamicInvoke();
+            output.WriteLine("pressed " + press);
+            HostLoop.Frame();
+        }
+
+        static void Collect(object v, Type baseOption, List<object> options, List<string> descriptions, int depth)
+        {
+            if (v == null || depth > 3) return;
+            if (baseOption != null && baseOption.IsInstanceOfType(v)) { options.Add(v); return; }
+            if (v is string s) { descriptions?.Add(s); return; }
+            if (v is IDictionary dict) { foreach (var x in dict.Values) Collect(x, baseOption, options, descriptions, depth + 1); return; }
+            if (v is IEnumerable e) { foreach (var x in e) Collect(x, baseOption, options, descriptions, depth + 1); return; }
+            // The mod's own holder objects (per-mod entries) are looked into.
+            if (v.GetType().Assembly == baseOption?.Assembly)
+                foreach (var (name, value) in Members(v))
+                    Collect(value, baseOption, options, name.IndexOf("escription", StringComparison.OrdinalIgnoreCase) >= 0 ? descriptions : null, depth + 1);
+        }
+
+        static IEnumerable<(string name, object value)> Members(object o)
+        {
+            const BindingFlags inst = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+            for (var t = o.GetType(); t != null && t != typeof(object); t = t.BaseType)
+            {
+                foreach (var f in t.GetFields(inst | BindingFlags.DeclaredOnly)) yield return (f.Name, f.GetValue(o));
+                foreach (var p in t.GetProperties(inst | BindingFlags.DeclaredOnly))
+                    if (p.GetIndexParameters().Length == 0 && p.CanRead)
+                    {
+                        object v;
+                        try { v = p.GetValue(o); } catch { continue; }
+                        yield return (p.Name, v);
+                    }
+            }
+        }
+
+        // "Section/Key" for options built from a config entry; "Category/Name" for buttons.
+        static string OptionName(object o)
+        {
+            var ms = Members(o).ToList();
+            var entry = ms.Select(x => x.value).OfType<ConfigEntryBase>().FirstOrDefault();
+            if (entry != null) return entry.Definition.Section + "/" + entry.Definition.Key;
+            string Str(string n) => ms.Where(x => string.Equals(x.name.TrimStart('_'), n, StringComparison.OrdinalIgnoreCase)).Select(x => x.value).OfType<string>().FirstOrDefault();
+            var name = Str("name");
+            var category = Str("category");
+            return category != null ? category + "/" + name : name;
+        }
+    }
+}
