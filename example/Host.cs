@@ -31,7 +31,7 @@ namespace Example
         {
             this.gameDir = gameDir; this.survivor = survivor; this.riskOfOptions = riskOfOptions; this.output = output;
             // The log already goes to the console; any other writer gets a copy.
-            if (!ReferenceEquals(output, Console.Out)) ManualLogSource.Logged += OnLog;
+            if (!ReferenceEquals(output, System.Console.Out)) ManualLogSource.Logged += OnLog;
         }
 
         void OnLog(string level, string source, string text) => output.WriteLine("[" + level + ":" + source + "] " + text);

@@ -133,7 +133,7 @@ namespace SteveSurvivor
         {
             try
             {
-                var cv = Console.instance ? Console.instance.FindConVar(name) : null;
+                var cv = RoR2.Console.instance ? RoR2.Console.instance.FindConVar(name) : null;
                 float v;
                 // The convar text is divided by 100 and clamped, e.g. "50" gives 0.5.
                 if (cv != null && float.TryParse(cv.GetString(), NumberStyles.Float,

@@ -853,7 +853,7 @@ namespace SteveSurvivor
             // pivot is scaled by 0.06 here. The second box uses the overlay UV origin (ou, ov) and
             // the "over" value on a 64x64 skin.
             DollPart p = new DollPart { pivot = pivot * 0.06f, head = head };
-            SteveModel.AddBox(p.V, p.UV, p.T, min, size, u, v);
+            SteveModel.AddBox(p.V, p.UV, p.T, min, size, u, v, 0f);
             SteveModel.AddBox(p.V, p.UV, p.T, min, size, ou, ov, over, 64, 64);
             doll.Add(p);
         }
