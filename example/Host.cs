@@ -119,14 +119,26 @@ namespace Example
                     case "tp": TeleportHelper.TeleportBody(Body, V3(a, 1)); break;
                     case "spawn":
                         var s = HostGame.SpawnBody(a[1], V3(a, 2));
+                        if (s) { s.isElite = a.Contains("elite"); s.isBoss = a.Contains("boss"); }
                         output.WriteLine(s ? "spawned " + s.name + " at " + V(s.transform.position) : "error: cannot spawn " + a[1]);
                         break;
                     case "stage": HostGame.NextStage(); break;
+                    case "give": SteveInventory.Of(Body).Add(new McStack(McItems.Id(a[1]), a.Length > 2 ? int.Parse(a[2]) : 1, a.Length > 3 ? a[3] : null)); break;
+                    case "seed": UnityEngine.Random.InitState(int.Parse(a[1])); break;
+                    case "volume_master": case "volume_sfx": RoR2.Console.instance.FindConVar(a[0]).SetString(a[1]); break;
                     case "survivors": Survivors(); break;
                     case "state": State(); break;
                     case "screen": Screen_(); break;
                     case "options": Options(null); break;
                     case "option": Options(string.Join(" ", a.Skip(1))); break;
+                    case "join":
+                        var j = HostGame.JoinPlayer(survivor, V3(a, 1));
+                        output.WriteLine(j ? "joined " + j.name + " at " + V(j.transform.position) : "error: cannot join");
+                        break;
+                    case "model": Model(a.Length > 1 ? a[1] : null); break;
+                    case "effects": Effects(); break;
+                    case "camera": Camera_(); break;
+                    case "send": Send(a); break;
                     case "quit": Done = true; break;
                     default: output.WriteLine("error: unknown command '" + a[0] + "'"); break;
                 }
@@ -142,6 +154,126 @@ namespace Example
         static void Mouse(float x, float y) => Input.mousePosition = new Vector3(x, Screen.height - y, 0f);
 
         static string Tex(Texture t) => t ? t.width + "x" + t.height : "none";
+
+        // Another body (not the player's) whose name starts with the given one.
+        CharacterBody Other(string name) => UnityEngine.Object.FindObjectsOfType<CharacterBody>()
+            .FirstOrDefault(b => b != Body && b.name.StartsWith(name, StringComparison.OrdinalIgnoreCase));
+
+        // The model a player sees of a body (the player's own, another body by name, or "display" for the
+        // lobby): its skins, the renderers it lists, then each renderer and rig part with its pose, mesh and
+        // texture (size and colour at the centre of the mesh's first face).
+        void Model(string who)
+        {
+            Transform model;
+            if (who == "display")
+            {
+                var def = SurvivorCatalog.allSurvivorDefs.FirstOrDefault(d => d && string.Equals(d.cachedName, survivor, StringComparison.OrdinalIgnoreCase));
+                var cm = def && def.displayPrefab ? def.displayPrefab.GetComponentInChildren<CharacterModel>(true) : null;
+                model = cm ? cm.transform : null;
+            }
+            else
+            {
+                var b = who == null ? Body : Other(who);
+                model = b && b.modelLocator ? b.modelLocator.modelTransform : null;
+            }
+            if (!model) { output.WriteLine("error: no model"); return; }
+            var charModel = model.GetComponent<CharacterModel>();
+            var listed = charModel && charModel.baseRendererInfos != null ? charModel.baseRendererInfos.Select(i => i.renderer).ToList() : new List<Renderer>();
+            var skins = model.GetComponent<ModelSkinController>();
+            output.WriteLine("model " + model.name + " listed " + listed.Count + " skins "
+                + (skins && skins.skins != null ? string.Join(",", skins.skins.Select(x => x ? x.name : "null")) : "none"));
+            foreach (var t in model.GetComponentsInChildren<Transform>(true))
+            {
+                var r = t.GetComponent<Renderer>();
+                var path = t.name;
+                for (var p = t.parent; p && p != model; p = p.parent) path = p.name + "/" + path;
+                if (t == model || (!r && !path.StartsWith(StevePlugin.RigName))) continue;
+                var e = t.localRotation.eulerAngles;
+                float A(float x) => x > 180f ? x - 360f : x;
+                var line = "  " + path + (t.gameObject.activeInHierarchy ? "" : " off") + " rot " + N(A(e.x)) + " " + N(A(e.y)) + " " + N(A(e.z))
+                    + " pos " + V(t.localPosition);
+                if (r)
+                {
+                    var mesh = r is SkinnedMeshRenderer smr ? smr.sharedMesh : t.GetComponent<MeshFilter>()?.sharedMesh;
+                    var tex = r.sharedMaterial ? r.sharedMaterial.mainTexture as Texture2D : null;
+                    line += (r.enabled ? "" : " hidden") + (listed.Contains(r) ? " listed" : "") + " mesh " + (mesh ? mesh.name : "none")
+                        + " material " + (r.sharedMaterial ? r.sharedMaterial.name : "none") + " tex " + (tex ? tex.name + " " + Tex(tex) : "none");
+                    var uvs = mesh ? mesh.uv : null;
+                    if (tex && uvs != null && uvs.Length > 2)
+                    {
+                        var uv = (uvs[0] + uvs[2]) / 2f;
+                        var c = (Color32)tex.GetPixel(Mathf.Clamp((int)(uv.x * tex.width), 0, tex.width - 1), Mathf.Clamp((int)(uv.y * tex.height), 0, tex.height - 1));
+                        line += " #" + c.r.ToString("x2") + c.g.ToString("x2") + c.b.ToString("x2") + c.a.ToString("x2");
+                    }
+                }
+                output.WriteLine(line);
+            }
+        }
+
+        // Effects in the world: live particles by name (with the texture shown and the shader), the floating screen panels over
+        // other players, and the camera shakes.
+        void Effects()
+        {
+            foreach (var g in UnityEngine.Object.FindObjectsOfType<SteveParticle>().GroupBy(p => p.name + " tex " + (p.material && p.material.mainTexture ? p.material.mainTexture.name : "none")
+                + " shader " + (p.material && p.material.shader ? p.material.shader.name : "none")))
+                output.WriteLine("fx " + g.Key + " x" + g.Count());
+            foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == "StevePanel" && t.gameObject.activeInHierarchy))
+            {
+                var r = t.GetComponentInChildren<MeshRenderer>();
+                var tex = r && r.sharedMaterial ? r.sharedMaterial.mainTexture : null;
+                output.WriteLine("panel at " + V(t.position) + " tex " + (tex ? tex.name : "none"));
+            }
+            foreach (var s in UnityEngine.Object.FindObjectsOfType<ShakeEmitter>())
+                output.WriteLine("shake amplitude " + N(s.wave.amplitude) + " radius " + N(s.radius) + " at " + V(s.transform.position));
+        }
+
+        // The player's view: where the camera is and whether it is first person, how many of the body
+        // model's renderers draw only their shadow, and what is drawn under the camera (the hand) with
+        // its texture.
+        void Camera_()
+        {
+            var body = Body;
+            var cam = Camera.main;
+            var ctp = body ? body.GetComponent<CameraTargetParams>() : null;
+            var model = body && body.modelLocator ? body.modelLocator.modelTransform : null;
+            var rs = model ? model.GetComponentsInChildren<Renderer>(true) : new Renderer[0];
+            output.WriteLine("camera at " + V(cam.transform.position) + (ctp && ctp.currentCameraParamsData.isFirstPerson.value ? " first" : " third")
+                + " person, model shadows only " + rs.Count(r => r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly) + "/" + rs.Length);
+            foreach (var r in cam.GetComponentsInChildren<MeshRenderer>())
+            {
+                var tex = r.sharedMaterial ? r.sharedMaterial.mainTexture : null;
+                output.WriteLine("view " + r.name + (r.enabled ? "" : " hidden") + " tex " + (tex ? tex.name : "none"));
+            }
+        }
+
+        // A message as another player's client sends it to the server: `send MsgHeld body=SteveBody item=bow off=0`.
+        // A body is named as in `model`, items by key, arrays comma-separated, bytes as FILE[@START[+LEN]] of the game folder.
+        void Send(string[] a)
+        {
+            var type = typeof(McItems).Assembly.GetType("SteveSurvivor." + a[1], true);
+            var msg = (R2API.Networking.Interfaces.INetMessage)Activator.CreateInstance(type);
+            foreach (var kv in a.Skip(2))
+            {
+                int i = kv.IndexOf('=');
+                var f = type.GetField(kv.Substring(0, i));
+                f.SetValue(msg, Value(f.FieldType, kv.Substring(i + 1)));
+            }
+            R2API.Networking.Interfaces.NetMessageExtensions.Send(msg, R2API.Networking.NetworkDestination.Server);
+        }
+
+        object Value(Type t, string s)
+        {
+            if (t == typeof(NetworkInstanceId)) return uint.TryParse(s, out var n) ? new NetworkInstanceId(n) : Other(s).netId;
+            if (t == typeof(short)) return short.TryParse(s, out var v) ? v : McItems.Id(s);
+            if (t == typeof(short[])) return s.Split(',').Select(x => (short)Value(typeof(short), x)).ToArray();
+            if (t == typeof(string[])) return s.Split(',');
+            if (t != typeof(byte[])) return Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
+            var m = System.Text.RegularExpressions.Regex.Match(s, @"^(.*?)(?:@(\d+))?(?:\+(\d+))?$");
+            var bytes = File.ReadAllBytes(Path.Combine(gameDir, m.Groups[1].Value));
+            int start = m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0;
+            int len = m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : bytes.Length - start;
+            return bytes.Skip(start).Take(len).ToArray();
+        }
 
         void Survivors()
         {
@@ -216,6 +348,15 @@ namespace Example
             output.WriteLine("blocks " + blocks.Count + " near " + near.Count);
             foreach (var c in near)
                 output.WriteLine("block " + c.x + " " + c.y + " " + c.z + " " + (McItems.Get(SteveBlocks.At(c))?.key ?? "?"));
+            // The aimed block's outline, the mining crack (its texture is the stage) and primed TNT.
+            foreach (var g in UnityEngine.Object.FindObjectsOfType<GameObject>())
+            {
+                var c = SteveBlocks.Cell(g.transform.position);
+                if (g.name == "SteveOutline") output.WriteLine("outline " + c.x + " " + c.y + " " + c.z);
+                if (g.name == "SteveCrack") output.WriteLine("crack " + c.x + " " + c.y + " " + c.z + " "
+                    + g.GetComponent<MeshRenderer>()?.sharedMaterial?.mainTexture?.name?.Replace("texSteve_", ""));
+                if (g.name == "SteveTntPrimed") output.WriteLine("primed tnt at " + V(g.transform.position));
+            }
 
             foreach (var d in UnityEngine.Object.FindObjectsOfType<SteveDropEntity>())
                 output.WriteLine("drop " + (McItems.Get(d.item)?.key ?? "#" + d.item) + " x" + d.count + " at " + V(d.transform.position) + (d.stuck ? " stuck" : ""));

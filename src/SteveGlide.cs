@@ -5,7 +5,7 @@ using UnityEngine;
 namespace SteveSurvivor
 {
     // Elytra flight: gravity is switched off and glide physics are simulated in fixed ticks, steered by aim.
-    public class SteveGlide : BaseState
+    public class SteveGlide : GenericCharacterMain
     {
         private SteveController ctrl;
         private float acc;

@@ -339,13 +339,20 @@ namespace RoR2
         {
             var ray = new Ray(origin, dir);
             int mask = hitMask | stopperMask;
-            var hits = radius > 0f ? Physics.SphereCastAll(ray, radius, maxDistance, mask, QueryTriggerInteraction.Ignore)
-                                   : Physics.RaycastAll(ray, maxDistance, mask, QueryTriggerInteraction.Ignore);
+            // smartCollision: what is not a hurtbox stops the bullet where its centre line meets it; the radius
+            // widens it for hurtboxes only.
+            float reach = maxDistance;
+            if (smartCollision)
+                foreach (var w in Physics.RaycastAll(ray, maxDistance, stopperMask, QueryTriggerInteraction.Ignore))
+                    if (!w.collider.GetComponent<HurtBox>()) { reach = w.distance; break; }
+            var hits = radius > 0f ? Physics.SphereCastAll(ray, radius, reach, mask, QueryTriggerInteraction.Ignore)
+                                   : Physics.RaycastAll(ray, reach, mask, QueryTriggerInteraction.Ignore);
             var seen = new HashSet<HealthComponent>();
             foreach (var h in hits)
             {
                 var col = h.collider;
                 var hb = col.GetComponent<HurtBox>();
+                if (smartCollision && !hb) continue;
                 var hc = hb ? hb.healthComponent : null;
                 if (hc && owner && hc.gameObject == owner) continue;
                 if (hb && (hitMask & (1 << col.gameObject.layer)) != 0 && (!hc || seen.Add(hc)))

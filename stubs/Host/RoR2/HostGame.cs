@@ -111,6 +111,26 @@ namespace RoR2
             return Spawn(Object.Instantiate(masterPrefab, position, Quaternion.identity), position);
         }
 
+        // Another player joins the run from his own client: a player master of the survivor that this game has
+        // no authority over (his client has), on the player team, his body at the position.
+        public static CharacterBody JoinPlayer(string survivorName, Vector3 position)
+        {
+            var def = FindSurvivor(survivorName);
+            if (!def || !def.bodyPrefab || !Run.instance) return null;
+            var masterGo = Keep(new GameObject("PlayerMaster"));
+            masterGo.AddComponent<NetworkIdentity>().hasAuthority = false;
+            var master = masterGo.AddComponent<CharacterMaster>();
+            master.bodyPrefab = def.bodyPrefab;
+            master.teamIndex = TeamIndex.Player;
+            NetworkServer.Spawn(masterGo);
+            var user = Keep(new GameObject("NetworkUser")).AddComponent<NetworkUser>();
+            user.master = master;
+            masterGo.AddComponent<PlayerCharacterMasterController>().networkUser = user;
+            var body = master.SpawnBody(position, Quaternion.identity);
+            if (body) TeleportHelper.TeleportBody(body, position);
+            return body;
+        }
+
         static CharacterBody Spawn(GameObject masterGo, Vector3 position)
         {
             var master = masterGo.GetComponent<CharacterMaster>();

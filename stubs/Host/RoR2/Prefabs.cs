@@ -172,7 +172,9 @@ namespace RoR2
             body.baseJumpCount = 1;
             go.AddComponent<TeamComponent>();
             var hc = go.AddComponent<HealthComponent>();
-            go.AddComponent<CameraTargetParams>();
+            var pivot = Child(go.transform, "CameraPivot").transform;
+            pivot.localPosition = cap.center;   // the camera turns about the body's centre
+            go.AddComponent<CameraTargetParams>().cameraPivotTransform = pivot;
 
             var modelBase = Child(go.transform, "ModelBase");
             var model = Model(modelBase.transform, modelName, mat, radius, height, body);

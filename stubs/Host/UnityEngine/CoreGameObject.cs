@@ -38,7 +38,7 @@ namespace UnityEngine
             if (value == active) return;
             bool was = activeInHierarchy;
             active = value;
-            if (activeInHierarchy != was) { if (was) HostLoop.Deactivate(this); else HostLoop.Activate(this); }
+            if (activeInHierarchy != was && !IsPrefab) { if (was) HostLoop.Deactivate(this); else HostLoop.Activate(this); }
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));

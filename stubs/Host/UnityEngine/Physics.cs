@@ -89,9 +89,19 @@ namespace UnityEngine
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
+        // Unlike SphereCast, the colliders the sphere already overlaps at the start are hit too: first, at distance 0,
+        // with point zero and the normal against the sweep.
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity,
             int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+        {
+            var hits = new List<RaycastHit>();
+            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
+                if ((c.ClosestPoint(ray.origin) - ray.origin).sqrMagnitude <= radius * radius)
+                    hits.Add(new RaycastHit { m_Collider = c, normal = -ray.direction.normalized });
+            foreach (var h in Cast(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction))
+                if (!hits.Exists(x => x.collider == h.collider)) hits.Add(h);
+            return hits.ToArray();
+        }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius,
             int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
