@@ -167,7 +167,8 @@ namespace RoR2
         void Awake()
         {
             if (timedBuffs == null) timedBuffs = new List<(BuffDef, float)>();
-            EnsureStats();
+            // A new body (a copy of its prefab) computes its stats from its own base fields.
+            RecalculateStats();
         }
 
         void FixedUpdate()
