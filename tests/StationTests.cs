@@ -123,4 +123,32 @@ namespace SteveSurvivor.Tests
             Assert.Single(Regex.Matches(last, "iron_sword"));
         }
     }
+
+    // MsgFurnaceState: what the server's furnace holds reaches the client copy that the screen reads.
+    [Collection("InProcess")]
+    public class FurnaceStateTests
+    {
+        [Fact]
+        public void TheServersFurnaceReachesTheClientCopy()
+        {
+            var cell = new UnityEngine.Vector3Int(3, 1, -2);
+            var server = new SteveSurvival.Furnace
+            {
+                input = new McStack(McItems.Id("raw_iron"), 5), fuel = McStack.None,
+                output = new McStack(McItems.Id("iron_ingot"), 3), burnLeft = 12f, burnMax = 40f, cook = 0.5f
+            };
+            var w = new UnityEngine.Networking.NetworkWriter();
+            MsgFurnaceState.From(cell, server).Serialize(w);
+            var msg = new MsgFurnaceState();
+            msg.Deserialize(new UnityEngine.Networking.NetworkReader(w));
+            bool server0 = UnityEngine.Networking.NetworkServer.active;
+            UnityEngine.Networking.NetworkServer.active = false;
+            try { msg.OnReceived(); }
+            finally { UnityEngine.Networking.NetworkServer.active = server0; }
+            var client = SteveSurvival.At(cell);
+            Assert.Equal("raw_iron 5 | 0 | iron_ingot 3 | 12 40 0.5", client.input.Item.key + " " + client.input.count + " | " + client.fuel.count
+                + " | " + client.output.Item.key + " " + client.output.count + " | " + client.burnLeft + " " + client.burnMax + " " + client.cook);
+            SteveSurvival.ClearFurnaces();
+        }
+    }
 }
