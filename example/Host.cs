@@ -432,70 +432,21 @@ namespace Example
         {
             var manager = AppDomain.CurrentDomain.GetAssemblies().Select(x => x.GetType("RiskOfOptions.ModSettingsManager")).FirstOrDefault(t => t != null);
             if (manager == null) { output.WriteLine("error: Risk of Options is not installed"); return; }
-            var baseOption = manager.Assembly.GetType("RiskOfOptions.Options.BaseOption");
-            var options = new List<object>();
-            var descriptions = new List<string>();
-            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
-            foreach (var m in manager.GetFields(all).Cast<MemberInfo>().Concat(manager.GetProperties(all).Where(p => p.GetIndexParameters().Length == 0)))
-            {
-                object v = m is FieldInfo f ? f.GetValue(null) : ((PropertyInfo)m).GetValue(null);
-                Collect(v, baseOption, options, m.Name.IndexOf("escription", StringComparison.OrdinalIgnoreCase) >= 0 ? descriptions : null, 0);
-            }
-            options = options.Distinct().ToList();
+            static object Get(object o, string field) => o.GetType().GetField(field).GetValue(o);
+            // "Section/Key" for options built from a config entry, "Category/Name" for buttons.
+            static string Name(object o) => Get(o, "Category") + "/" + Get(o, "Name");
+            var options = ((IEnumerable)manager.GetField("Options").GetValue(null)).Cast<object>().ToList();
             if (press == null)
             {
-                foreach (var d in descriptions.Distinct()) output.WriteLine("description " + d);
-                foreach (var o in options) output.WriteLine(o.GetType().Name + " " + OptionName(o));
+                foreach (var d in ((IDictionary)manager.GetField("Descriptions").GetValue(null)).Values) output.WriteLine("description " + d);
+                foreach (var o in options) output.WriteLine(o.GetType().Name + " " + Name(o));
                 return;
             }
-            var button = options.FirstOrDefault(o => o.GetType().Name == "GenericButtonOption"
-                && (OptionName(o) == press || OptionName(o).EndsWith("/" + press)));
-            var action = button == null ? null : Members(button).Select(x => x.value).OfType<Delegate>().FirstOrDefault();
-            if (action == null) { output.WriteLine("error: no button '" + press + "'"); return; }
-            action.DynamicInvoke();
+            var button = options.FirstOrDefault(o => o.GetType().Name == "GenericButtonOption" && (Name(o) == press || Name(o).EndsWith("/" + press)));
+            if (button == null) { output.WriteLine("error: no button '" + press + "'"); return; }
+            button.GetType().GetMethod("Press").Invoke(button, null);
             output.WriteLine("pressed " + press);
             HostLoop.Frame();
-        }
-
-        static void Collect(object v, Type baseOption, List<object> options, List<string> descriptions, int depth)
-        {
-            if (v == null || depth > 3) return;
-            if (baseOption != null && baseOption.IsInstanceOfType(v)) { options.Add(v); return; }
-            if (v is string s) { descriptions?.Add(s); return; }
-            if (v is IDictionary dict) { foreach (var x in dict.Values) Collect(x, baseOption, options, descriptions, depth + 1); return; }
-            if (v is IEnumerable e) { foreach (var x in e) Collect(x, baseOption, options, descriptions, depth + 1); return; }
-            // The mod's own holder objects (per-mod entries) are looked into.
-            if (v.GetType().Assembly == baseOption?.Assembly)
-                foreach (var (name, value) in Members(v))
-                    Collect(value, baseOption, options, name.IndexOf("escription", StringComparison.OrdinalIgnoreCase) >= 0 ? descriptions : null, depth + 1);
-        }
-
-        static IEnumerable<(string name, object value)> Members(object o)
-        {
-            const BindingFlags inst = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-            for (var t = o.GetType(); t != null && t != typeof(object); t = t.BaseType)
-            {
-                foreach (var f in t.GetFields(inst | BindingFlags.DeclaredOnly)) yield return (f.Name, f.GetValue(o));
-                foreach (var p in t.GetProperties(inst | BindingFlags.DeclaredOnly))
-                    if (p.GetIndexParameters().Length == 0 && p.CanRead)
-                    {
-                        object v;
-                        try { v = p.GetValue(o); } catch { continue; }
-                        yield return (p.Name, v);
-                    }
-            }
-        }
-
-        // "Section/Key" for options built from a config entry; "Category/Name" for buttons.
-        static string OptionName(object o)
-        {
-            var ms = Members(o).ToList();
-            var entry = ms.Select(x => x.value).OfType<ConfigEntryBase>().FirstOrDefault();
-            if (entry != null) return entry.Definition.Section + "/" + entry.Definition.Key;
-            string Str(string n) => ms.Where(x => string.Equals(x.name.TrimStart('_'), n, StringComparison.OrdinalIgnoreCase)).Select(x => x.value).OfType<string>().FirstOrDefault();
-            var name = Str("name");
-            var category = Str("category");
-            return category != null ? category + "/" + name : name;
         }
     }
 }
