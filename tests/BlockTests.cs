@@ -8,10 +8,8 @@ namespace SteveSurvivor.Tests
     // Jobs 6, 7, 8 and 23: mining, placing blocks, stations and TNT, played from the start kit.
     public class BlockTests
     {
-        static string Kit(string kit, string more = "") => Play.Quiet + "[Inventario]\nKitInicial = " + kit + "\n" + more;
 
         // The text each `state` printed, in order.
-        static string[] States(string output) => output.Split("> state").Skip(1).ToArray();
 
         static float Health(string state, string body) => float.Parse(Regex.Match(state,
             "body " + body + @"\S* team \w+ health ([\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
@@ -19,9 +17,9 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void MiningStoneWithAWoodenPickaxeCracksItAndDropsCobblestone()
         {
-            var s = States(Play.Run("wait 0.1; key 1; aimat 2 0 0.48; tap SecondarySkill; wait 0.3; key 2; aimat 2.4 0.5 0.48; "
+            var s = Play.States(Play.Run("wait 0.1; key 1; aimat 2 0 0.48; tap SecondarySkill; wait 0.3; key 2; aimat 2.4 0.5 0.48; "
                 + "press PrimarySkill; wait 0.5; state; wait 0.5; state; wait 0.3; release PrimarySkill; state; move 1 0; wait 1; state",
-                Kit("stone,wooden_pickaxe")));
+                Play.Kit("stone,wooden_pickaxe")));
             Assert.Contains("outline 2 0 0", s[0]);
             Assert.Contains("crack 2 0 0 destroy_4.png", s[0]);
             Assert.Contains("block 2 0 0 stone", s[1]);
@@ -34,11 +32,11 @@ namespace SteveSurvivor.Tests
         public void DropsFollowTheHarvestLevelAndTheBlocksDropRule()
         {
             // Bookshelf by hand, iron ore with a wooden then a stone pickaxe, lapis ore with a stone pickaxe.
-            var s = States(Play.Run("wait 0.1; key 1; aimat 2 0 0.48; tap SecondarySkill; wait 0.3; aimat -2 0 0.48; tap SecondarySkill; wait 0.3; "
+            var s = Play.States(Play.Run("wait 0.1; key 1; aimat 2 0 0.48; tap SecondarySkill; wait 0.3; aimat -2 0 0.48; tap SecondarySkill; wait 0.3; "
                 + "key 2; aimat 0.48 0 2; tap SecondarySkill; wait 0.3; key 3; aimat 0.48 0 -2; tap SecondarySkill; wait 0.3; "
                 + "aimat 0.48 0.5 -2.4; press PrimarySkill; wait 2.4; key 4; aimat 2.4 0.5 0.48; wait 7.6; key 5; aimat -2.4 0.5 0.48; "
                 + "wait 1.2; aimat 0.48 0.5 2.4; wait 1.2; release PrimarySkill; wait 1.5; state",
-                Kit("iron_ore:2,lapis_ore,bookshelf,wooden_pickaxe,stone_pickaxe")))[0];
+                Play.Kit("iron_ore:2,lapis_ore,bookshelf,wooden_pickaxe,stone_pickaxe")))[0];
             Assert.Contains("blocks 0 near 0", s);
             Assert.Contains("drop book x3", s);
             Assert.Contains("drop raw_iron x1", s);
@@ -57,7 +55,7 @@ namespace SteveSurvivor.Tests
             script += "; key 2; press PrimarySkill";
             foreach (var p in new[] { "2.4 1.44 0.48", "2.4 0.48 0.48", "-2.4 1.44 0.48", "-2.4 0.48 0.48", "0.48 0.48 2.4", "0.48 0.48 -2.4" })
                 script += "; aimat " + p + "; wait 0.25";
-            var s = States(Play.Run(script + "; release PrimarySkill; wait 0.1; state", Kit("coal_ore:6")))[0];
+            var s = Play.States(Play.Run(script + "; release PrimarySkill; wait 0.1; state", Play.Kit("coal_ore:6")))[0];
             Assert.Contains("blocks 0 near 0", s);
             Assert.InRange(Regex.Matches(s, @"coal x(\d+)").Sum(m => int.Parse(m.Groups[1].Value)), 7, 24);
         }
@@ -65,8 +63,8 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void PlacingPutsTheBlockInFrontOfTheAimedFaceUsingOne()
         {
-            var s = States(Play.Run("wait 0.1; key 1; aimat 2 0 0.48; tap SecondarySkill; wait 0.3; state; aimat 2.4 0.96 0.48; "
-                + "tap SecondarySkill; wait 0.3; aimat 1.92 0.3 0.48; tap SecondarySkill; wait 0.3; state", Kit("stone:3")));
+            var s = Play.States(Play.Run("wait 0.1; key 1; aimat 2 0 0.48; tap SecondarySkill; wait 0.3; state; aimat 2.4 0.96 0.48; "
+                + "tap SecondarySkill; wait 0.3; aimat 1.92 0.3 0.48; tap SecondarySkill; wait 0.3; state", Play.Kit("stone:3")));
             Assert.Contains("slot 0 stone x2", s[0]);
             Assert.Contains("block 2 0 0 stone", s[0]);
             foreach (var b in new[] { "block 2 0 0 stone", "block 2 1 0 stone", "block 1 0 0 stone", "blocks 3 " })
@@ -77,8 +75,8 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void NoBlockIsPlacedInsideThePlayerOrBeyondReach()
         {
-            var s = States(Play.Run("wait 0.1; key 1; aimat 0.3 0 0.3; tap SecondarySkill; wait 0.3; aimat 6 0 0.48; tap SecondarySkill; "
-                + "wait 0.3; state", Kit("stone:3")))[0];
+            var s = Play.States(Play.Run("wait 0.1; key 1; aimat 0.3 0 0.3; tap SecondarySkill; wait 0.3; aimat 6 0 0.48; tap SecondarySkill; "
+                + "wait 0.3; state", Play.Kit("stone:3")))[0];
             Assert.Contains("blocks 0 near 0", s);
             Assert.Contains("slot 0 stone x3", s);
         }
@@ -86,9 +84,9 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void CraftingTableOpensOnATapAndSneakingPlacesTheHeldBlock()
         {
-            var s = States(Play.Run("wait 0.1; key 1; aimat 2 0 0.48; tap SecondarySkill; wait 0.3; key 2; aimat 2.4 0.5 0.48; wait 0.1; "
+            var s = Play.States(Play.Run("wait 0.1; key 1; aimat 2 0 0.48; tap SecondarySkill; wait 0.3; key 2; aimat 2.4 0.5 0.48; wait 0.1; "
                 + "tap SecondarySkill; wait 0.1; state; key Escape; wait 0.1; press UtilitySkill; wait 0.2; tap SecondarySkill; wait 0.3; "
-                + "state", Kit("crafting_table,stone")));
+                + "state", Play.Kit("crafting_table,stone")));
             Assert.Contains("screen crafting", s[0]);
             Assert.Contains("slot 1 stone x1", s[0]);
             Assert.Contains("screen none", s[1]);
@@ -104,7 +102,7 @@ namespace SteveSurvivor.Tests
                 + "key 5; aimat 2 0 2; tap SecondarySkill; wait 0.3";
             foreach (var p in new[] { "2.4 0.48 0.48", "-2.4 0.48 0.48", "0.48 0.3 2.4", "0.48 0.48 -2.4", "2.4 0.5 2.4" })
                 script += "; aimat " + p + "; wait 0.1; tap SecondarySkill; wait 0.1; state; key Escape; wait 0.3";
-            var s = States(Play.Run(script, Kit("furnace,smoker,enchanting_table,anvil,white_bed")));
+            var s = Play.States(Play.Run(script, Play.Kit("furnace,smoker,enchanting_table,anvil,white_bed")));
             Assert.Contains("screen furnace", s[0]);
             Assert.Contains("screen smoker", s[1]);
             Assert.Contains("screen enchanting", s[2]);
@@ -120,7 +118,7 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void FlintAndSteelPrimesTntThatBlowsUpMonstersBlocksAndOtherTnt()
         {
-            var s = States(Play.Run(Tnt + "; wait 2; state", Kit("tnt:2,stone,flint_and_steel", "[TNT]\nPavio = 1\n")));
+            var s = Play.States(Play.Run(Tnt + "; wait 2; state", Play.Kit("tnt:2,stone,flint_and_steel", "[TNT]\nPavio = 1\n")));
             Assert.DoesNotContain("block 2 0 0", s[0]);
             Assert.Contains("primed tnt at 2.4", s[0]);
             Assert.Contains("block 3 0 0 stone", s[0]);
@@ -138,7 +136,7 @@ namespace SteveSurvivor.Tests
         {
             // The stone at 3 0 0 is 1 cell away (always inside 0.7 x 3), the one at 2 0 -3 is 3 cells away.
             var script = "wait 0.1; key 2; aimat 2.4 0 -2.4; tap SecondarySkill; wait 0.3; spawn BeetleBody 12 0 0.5; " + Tnt;
-            var s = States(Play.Run(script, Kit("tnt:2,stone:2,flint_and_steel", "[TNT]\nPavio = 1\nDano = 2\nRaio = 8\nRaioDeBlocos = 3\n")));
+            var s = Play.States(Play.Run(script, Play.Kit("tnt:2,stone:2,flint_and_steel", "[TNT]\nPavio = 1\nDano = 2\nRaio = 8\nRaioDeBlocos = 3\n")));
             Assert.Contains("block 2 0 -3 stone", s[1]);
             Assert.DoesNotContain("block 3 0 0", s[1]);
             Assert.InRange(80f - Health(s[1], "LemurianBody"), 22f, 24.5f);

@@ -11,7 +11,7 @@ namespace SteveSurvivor.Tests
     public class CraftingTests
     {
         static string Run(string kit, string script) =>
-            Play.Run("wait 0.1; " + script, Play.Quiet + "[Inventario]\nKitInicial = " + kit + "\n");
+            Play.Run("wait 0.1; " + script, Play.Kit(kit));
 
         [Fact]
         public void LogBecomesPlanksAndTheTableMakesAWoodenPickaxe()

@@ -14,7 +14,6 @@ namespace SteveSurvivor.Tests
         static string Kill(string tag = "") => "spawn LemurianBody 0 0 3 " + tag + "; wait 0.1; aimat 0 1 3"
             + string.Concat(Enumerable.Repeat("; tap PrimarySkill; wait 1", 5)) + "; wait 2; state; ";
 
-        static string[] States(string o) => o.Split("> state").Skip(1).ToArray();
 
         // The first drop of the item in the text: x, y, z.
         static float[] At(string o, string item) => Regex.Match(o, "drop " + item + @" x\d+ at (\S+) (\S+) (\S+)").Groups.Values.Skip(1)
@@ -24,7 +23,7 @@ namespace SteveSurvivor.Tests
         public void AKilledMonsterDropsAnItemThatLandsBobsAndIsPickedUpByWalkingOver()
         {
             using var h = new Live(Q + "ChanceDeSoltar = 1\n");
-            var s = States(h.Do("wait 0.1; " + Kill() + "wait 0.6; state; wait 0.6; state"));
+            var s = Play.States(h.Do("wait 0.1; " + Kill() + "wait 0.6; state; wait 0.6; state"));
             var m = Regex.Match(s[0], @"drop (\w+) x(\d+) ");
             Assert.Single(Regex.Matches(s[0], "drop "));
             string item = m.Groups[1].Value, n = m.Groups[2].Value;
@@ -46,7 +45,7 @@ namespace SteveSurvivor.Tests
         [InlineData("ChanceDeSoltar = 1\nChanceDeElitros = 1", "--survivor Merc", 0, 0, 0, false)]
         public void RollsPerKindOfMonster(string cfg, string args, int plain, int elite, int boss, bool elytra)
         {
-            var s = States(Play.Run("wait 0.1; " + Kill() + Kill("elite") + Kill("boss"), Q + cfg + "\n", args));
+            var s = Play.States(Play.Run("wait 0.1; " + Kill() + Kill("elite") + Kill("boss"), Q + cfg + "\n", args));
             int Drops(int i) => Regex.Matches(s[i], "drop ").Count;
             Assert.Equal(new[] { plain, plain + elite, plain + elite + boss }, new[] { Drops(0), Drops(1), Drops(2) });
             Assert.Equal(elytra, s[2].Contains("drop elytra x1"));
@@ -57,7 +56,7 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void PickupWaitsForItsDelayAndUnpickedDropsDespawn()
         {
-            var s = States(Play.Run("wait 0.1; aim 0 -1 0; key G; wait 1.2; state; wait 0.4; state; aim 0 0 1; key G; wait 299; state; wait 2; state", Q));
+            var s = Play.States(Play.Run("wait 0.1; aim 0 -1 0; key G; wait 1.2; state; wait 0.4; state; aim 0 0 1; key G; wait 299; state; wait 2; state", Q));
             Assert.Contains("drop wooden_sword", s[0]);
             Assert.DoesNotContain("wooden_sword", s[0].Replace("drop wooden_sword", ""));
             Assert.Contains("slot 1 wooden_sword x1", s[1]);
@@ -92,7 +91,7 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void KillsGiveXpOrbsThatFillTheBarAndLevelUp()
         {
-            var s = States(Play.Run("wait 0.1; " + Kill() + Kill("boss") + Kill("boss") + "screen", Q + "ChanceDeSoltar = 0\n"));
+            var s = Play.States(Play.Run("wait 0.1; " + Kill() + Kill("boss") + Kill("boss") + "screen", Q + "ChanceDeSoltar = 0\n"));
             Assert.Contains("xp level 0 points 5/7", s[0]);
             Assert.Contains("sound snd_orb_1.wav", s[0]);
             Assert.Contains("xp level 3 points 8/13", s[1]);

@@ -10,9 +10,8 @@ namespace SteveSurvivor.Tests
     public class InventoryTests
     {
         static string Run(string kit, string script, string cfg = "") =>
-            Play.Run("wait 0.1; " + script, Play.Quiet + cfg + "[Inventario]\nKitInicial = " + kit + "\n");
+            Play.Run("wait 0.1; " + script, Play.Kit(kit, cfg));
 
-        static string Last(string o, string cmd) => o.Substring(o.LastIndexOf("> " + cmd));
 
         [Fact]
         public void InventoryMovesItemsAndTheHotbarSelectsAndThrows()
@@ -23,7 +22,7 @@ namespace SteveSurvivor.Tests
             Assert.Contains("texSteve_gui_inventory.png 464 194 352 332", o);
             Assert.Contains("texSteve_item_bow.png 552 478 32 32", o);
             Assert.Contains("slot 3 arrow x47", o);
-            var end = Last(o, "state");
+            var end = Play.After(o, "state");
             Assert.Contains("selected 3", end);
             Assert.Contains("slot 9 bow x1", end);
             Assert.DoesNotContain("slot 3 ", end);
@@ -51,9 +50,9 @@ namespace SteveSurvivor.Tests
             foreach (var line in new[] { "slot 0 arrow x32", "slot 1 arrow x64", "slot 2 arrow x23", "slot 3 arrow x1", "slot 4 stick x2",
                          "drop stick x1", "drop stick x2" })
                 Assert.Contains(line, o);
-            Assert.DoesNotContain("cursor", Last(o, "state"));
+            Assert.DoesNotContain("cursor", Play.After(o, "state"));
             // the cursor holds sticks, so hovering shows no name; an empty cursor shows it
-            Assert.DoesNotContain("text \"Flecha\"", Last(o, "screen"));
+            Assert.DoesNotContain("text \"Flecha\"", Play.After(o, "screen"));
             o = Run("arrow:5", "key I; mouse 496 494; wait 0.05; screen");
             Assert.Contains("text \"Flecha\" 528 476", o);
         }
@@ -68,7 +67,7 @@ namespace SteveSurvivor.Tests
             Assert.Contains("cursor iron_boots x1", mid);
             Assert.Contains("armor helmet iron_helmet x1", mid);
             Assert.Contains("sound snd_equip_iron_1.wav", mid);
-            var end = Last(o, "state");
+            var end = Play.After(o, "state");
             foreach (var line in new[] { "slot 0 iron_helmet x1", "slot 10 bread x6", "armor boots iron_boots x1", "offhand iron_helmet x1" })
                 Assert.Contains(line, end);
             Assert.DoesNotContain("armor helmet", end);
@@ -80,7 +79,7 @@ namespace SteveSurvivor.Tests
         {
             var o = Run("oak_log:2,stone:2240",
                 "key I; click 496 494; click 676 246 right; click 496 494; click 788 266; click 712 246; click 496 494; key Escape; wait 0.3; state");
-            var end = Last(o, "state");
+            var end = Play.After(o, "state");
             Assert.Contains("slot 0 oak_planks x4", end);
             Assert.Contains("slot 35 stone x64", end);
             Assert.Contains("drop oak_log x1", end);
@@ -95,7 +94,7 @@ namespace SteveSurvivor.Tests
             var first = o.Substring(o.IndexOf("> state"), o.LastIndexOf("> state") - o.IndexOf("> state"));
             Assert.Contains("offhand wooden_sword x1", first);
             Assert.DoesNotContain("slot 1 ", first);
-            var end = Last(o, "state");
+            var end = Play.After(o, "state");
             Assert.Contains("slot 0 wooden_sword x1", end);
             Assert.Contains("offhand bread x6", end);
             Assert.Contains("held wooden_sword", end);
@@ -109,7 +108,7 @@ namespace SteveSurvivor.Tests
             var first = o.Substring(o.IndexOf("> screen"), o.LastIndexOf("> screen") - o.IndexOf("> screen"));
             Assert.DoesNotContain("armor_", first);
             Assert.DoesNotContain("progress", first);
-            var end = Last(o, "screen");
+            var end = Play.After(o, "screen");
             foreach (var line in new[] { "texSteve_gui_crosshair.png 625 345 30 30", "texSteve_gui_hotbar.png 458 668 364 44",
                          "texSteve_item_netherite_sword.png 464 674 32 32", "texSteve_gui_hotbar_selection.png 456 666 48 46",
                          "text \"Espada de Netherite\"", "texSteve_gui_experience_bar_progress.png 458 654 121.33 10", "text \"1\" 634 642",

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -17,13 +16,7 @@ namespace SteveSurvivor.Tests
 
         public Live(string config)
         {
-            var game = Path.Combine(Path.GetTempPath(), "steve-" + Guid.NewGuid().ToString("N"));
-            var cfg = Path.Combine(game, "BepInEx", "config");
-            Directory.CreateDirectory(cfg);
-            File.WriteAllText(Path.Combine(cfg, "com.local.stevesurvivor.cfg"), config);
-            var dir = Path.GetDirectoryName(typeof(Play).Assembly.Location);
-            p = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(dir, "Example.dll") + "\" --game \"" + game + "\"")
-            { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = dir });
+            p = Play.Start(Play.Game(config), "", true);
         }
 
         // Runs the lines and returns what they printed.
@@ -48,7 +41,6 @@ namespace SteveSurvivor.Tests
     {
         const string Base = "[Mundo]\nGerarBlocos = false\n[Fome]\nAtivar = false\n", Cfg = Base + "[Mobs]\nAtivar = false\n[Inventario]\nKitInicial = ";
 
-        static string[] States(string o) => o.Split("> state").Skip(1).ToArray();
         static float Dist(float[] a, float[] b) => new UnityEngine.Vector2(a[2] - b[2], a[4] - b[4]).magnitude;
         static string I(FormattableString f) => FormattableString.Invariant(f);
 
@@ -73,7 +65,7 @@ namespace SteveSurvivor.Tests
             var o = Play.Run("wait 3.9; state; wait 0.2; state; wait 25.8; state; wait 0.2; state" + string.Concat(Enumerable.Repeat("; wait 3; state", 5)),
                 Base + "[Mobs]\nAnimais = 5\nLimiteDeInimigos = 2\nSegundosEntreInimigos = 1\n");
             Assert.Contains("9 mobs do Minecraft prontos.", o);
-            var s = States(o);
+            var s = Play.States(o);
             int Count(int i, string kinds) => Regex.Matches(s[i], "mob (" + kinds + ")").Count;
             const string Animal = "Pig|Cow|Chicken|Sheep|Wolf", Hostile = "Zombie|Skeleton|Creeper|Spider";
             Assert.Equal(new[] { 0, 5, 0 }, new[] { Count(0, "\\w+"), Count(1, Animal), Count(2, Hostile) });
@@ -91,7 +83,7 @@ namespace SteveSurvivor.Tests
             float[][] Run(string kind, int z)
             {
                 var o = Play.Run(I($"wait 0.1; spawn {kind} 0 0 {z}") + string.Concat(Enumerable.Repeat("; wait 0.1; state", 40)), Cfg + "\n");
-                return States(o).Select(x => Live.Nums(x, "player").Concat(Live.Nums(x, kind)).SelectMany(v => v).ToArray()).ToArray();
+                return Play.States(o).Select(x => Live.Nums(x, "player").Concat(Live.Nums(x, kind)).SelectMany(v => v).ToArray()).ToArray();
             }
             var zombie = Run("McZombieBody", 8);
             Assert.Contains(zombie, a => Dist(a, a.Skip(5).ToArray()) < 2.5f);
@@ -108,7 +100,7 @@ namespace SteveSurvivor.Tests
         public void CreeperFuseBlastBreaksNearBlocksAndDiesWithoutLoot()
         {
             const string Creeper = "tp 0 0 0; spawn McCreeperBody 0 0 5; wait 1.2; state; ";
-            var s = States(Play.Run("wait 0.1; aimat 1.5 0 3.5; tap SecondarySkill; wait 0.3; aimat 0 0 -4; tap SecondarySkill; wait 0.3; "
+            var s = Play.States(Play.Run("wait 0.1; aimat 1.5 0 3.5; tap SecondarySkill; wait 0.3; aimat 0 0 -4; tap SecondarySkill; wait 0.3; "
                 + Creeper + "wait 4; state; " + Creeper + "tp 0 0 -30; wait 2; state", Cfg + "stone:2\n"));
             Assert.Contains("sound snd_fuse_1.wav", s[0]);
             Assert.Contains("block 1 0 3", s[0]);
@@ -187,7 +179,7 @@ namespace SteveSurvivor.Tests
             Assert.True(Live.Nums(o, "player").Min(p => p[0]) < 130f);        // it bites
             var w = Live.Nums(o, "McWolfBody")[^1];
             o = h.Do(I($"aimat {w[2]} 0.5 {w[4]}; tap PrimarySkill; wait 0.1; state; ") + string.Concat(Enumerable.Repeat("tp 0 0 0; wait 3.2; ", 9)) + "state; wait 2; state");
-            var s = States(o);
+            var s = Play.States(o);
             Assert.Contains("health 24/36", s[0]);
             Assert.Contains("mob Wolf angry", s[1]);
             Assert.DoesNotContain("angry", s[2]);

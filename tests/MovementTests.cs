@@ -9,8 +9,6 @@ namespace SteveSurvivor.Tests
     // Jobs 19 (sneak), 20 (elytra), 21 (ender pearl), 22 (firework rocket) and 30 (first person).
     public class MovementTests
     {
-        static string Cfg(string kit, string more = "") => Play.Quiet + "[Inventario]\nKitInicial = " + kit + "\n" + more;
-        static string[] States(string o) => o.Split("> state").Skip(1).ToArray();
         // The player's position in each `state`.
         static Vector3[] Pos(string o) => Regex.Matches(o, @"player \S+ pos (\S+) (\S+) (\S+) ")
             .Select(m => new Vector3(F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value))).ToArray();
@@ -23,8 +21,8 @@ namespace SteveSurvivor.Tests
         public void SneakingSlowsToAThirdAndStopsAtTheBlockEdge()
         {
             var o = Play.Run("wait 0.1; aimat 2.4 0 0; tap SecondarySkill; wait 0.3; tp 2.4 0.96 0.48; wait 0.3; press UtilitySkill; press Sprint; "
-                + "move 1 1; wait 1.5; state; move -1 -1; wait 2; state; release UtilitySkill; wait 1; state", Cfg("stone:8"));
-            var s = States(o);
+                + "move 1 1; wait 1.5; state; move -1 -1; wait 2; state; release UtilitySkill; wait 1; state", Play.Kit("stone:8"));
+            var s = Play.States(o);
             var p = Pos(o);
             Assert.Contains("moveSpeed 2.1 ", s[0]); // 30 % of 7, sprint held but ignored
             Assert.Contains("sneaking", s[0]);
@@ -44,8 +42,8 @@ namespace SteveSurvivor.Tests
         public void JumpInTheAirWithElytraGlidesAndARocketBoostsIt()
         {
             var o = Play.Run(Glide + "key 2; tap SecondarySkill; wait 0.3; tap SecondarySkill; wait 0.2; state; aim 1 -1 0; wait 8; state",
-                Cfg("elytra,firework_rocket:8"));
-            var s = States(o);
+                Play.Kit("elytra,firework_rocket:8"));
+            var s = Play.States(o);
             var p = Pos(o);
             Assert.Contains("armor chest elytra x1", s[0]);
             Assert.Contains("gliding", s[0]);
@@ -61,8 +59,8 @@ namespace SteveSurvivor.Tests
         public void GlideNeedsTheElytraAndEndsWhenItComesOff()
         {
             var o = Play.Run("wait 0.1; tp 0 60 0; wait 0.1; tap Jump; wait 0.2; tap Jump; wait 0.1; state; aim 1 0 0; tap SecondarySkill; "
-                + "tap Jump; wait 0.5; state; key 2; tap SecondarySkill; wait 0.1; state; wait 0.6; state", Cfg("elytra,diamond_chestplate"));
-            var s = States(o);
+                + "tap Jump; wait 0.5; state; key 2; tap SecondarySkill; wait 0.1; state; wait 0.6; state", Play.Kit("elytra,diamond_chestplate"));
+            var s = Play.States(o);
             var p = Pos(o);
             Assert.DoesNotContain("gliding", s[0]);
             Assert.Contains("gliding", s[1]);
@@ -76,8 +74,8 @@ namespace SteveSurvivor.Tests
         public void PearlArcsAndTeleportsWhereItLandsOncePerSecond()
         {
             var o = Play.Run("wait 0.1; aim 1 0.3 0; tap SecondarySkill; wait 0.5; tap SecondarySkill; wait 0.1; state; wait 2; state; "
-                + "wait 0.5; tap SecondarySkill; wait 0.1; state", Cfg("ender_pearl:4"));
-            var s = States(o);
+                + "wait 0.5; tap SecondarySkill; wait 0.1; state", Play.Kit("ender_pearl:4"));
+            var s = Play.States(o);
             var p = Pos(o);
             Assert.Contains("slot 0 ender_pearl x3", s[0]);
             Assert.Contains("sound snd_pearl_throw_", s[0]);
@@ -92,7 +90,7 @@ namespace SteveSurvivor.Tests
         {
             var o = Play.Run("wait 0.1; key 2; aimat 2.4 0 0.48; tap SecondarySkill; wait 0.3; aimat 2.4 0.96 0.48; tap SecondarySkill; wait 0.3; "
                 + "key 1; aimat 2.88 1.4 0.48; tap SecondarySkill; wait 0.5; state; aim 0 1 0; wait 1; tap SecondarySkill; wait 3.9; state; wait 0.2; state",
-                Cfg("ender_pearl:4,stone:2"));
+                Play.Kit("ender_pearl:4,stone:2"));
             var p = Pos(o);
             Assert.InRange(p[0].x, 1.1f, 1.5f); // the wall's face at 1.92, less 0.6
             Assert.True(p[1].y < 5f);
@@ -103,7 +101,7 @@ namespace SteveSurvivor.Tests
         public void RocketUsedOnABlockLaunchesRisesAndBursts()
         {
             var o = Play.Run("wait 0.1; aim 1 -1 0; tap SecondarySkill; wait 0.1; state; wait 1.2; effects; wait 0.4; effects",
-                Cfg("firework_rocket:4"));
+                Play.Kit("firework_rocket:4"));
             Assert.Contains("slot 0 firework_rocket x3", o);
             Assert.Contains("sound snd_firework_launch_", o);
             Assert.Matches(@"fx SteveFx_particle_spark_\d.png .* x1[2-9]", o); // the burst: 12 sparks at once
@@ -113,7 +111,7 @@ namespace SteveSurvivor.Tests
         public void RocketNeedsABlockWithinReach()
         {
             var o = Play.Run("wait 0.1; aim 0 1 0; tap SecondarySkill; wait 0.3; aim 1 -0.1 0; tap SecondarySkill; wait 0.3; state",
-                Cfg("firework_rocket:4"));
+                Play.Kit("firework_rocket:4"));
             Assert.Contains("slot 0 firework_rocket x4", o); // the sky, then the ground 15 m away
             Assert.DoesNotContain("firework_launch", o);
         }

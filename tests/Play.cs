@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace SteveSurvivor.Tests
 {
@@ -14,23 +15,44 @@ namespace SteveSurvivor.Tests
 
         public static string Run(string script, string config = Quiet, string args = "", string game = null)
         {
-            game ??= Path.Combine(Path.GetTempPath(), "steve-" + Guid.NewGuid().ToString("N"));
-            var cfgDir = Path.Combine(game, "BepInEx", "config");
-            Directory.CreateDirectory(cfgDir);
-            var cfg = Path.Combine(cfgDir, "com.local.stevesurvivor.cfg");
-            if (config != null && !File.Exists(cfg)) File.WriteAllText(cfg, config);
+            game = Game(config, game);
             var file = Path.Combine(game, "script.txt");
             File.WriteAllText(file, script.Replace("; ", "\n") + "\nquit\n");
-            var dir = Path.GetDirectoryName(typeof(Play).Assembly.Location);
-            var psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(dir, "Example.dll") + "\" --game \"" + game + "\" " + args + " \"" + file + "\"")
-            {
-                RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = dir
-            };
-            using var p = Process.Start(psi);
+            using var p = Start(game, args + " \"" + file + "\"", false);
             var err = p.StandardError.ReadToEndAsync();
             var output = p.StandardOutput.ReadToEnd();
             if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException(output); }
             return output + err.Result;
         }
+
+        // The game folder (a fresh one unless given) with the config written unless one is there.
+        public static string Game(string config, string game = null)
+        {
+            game ??= Path.Combine(Path.GetTempPath(), "steve-" + Guid.NewGuid().ToString("N"));
+            var cfgDir = Path.Combine(game, "BepInEx", "config");
+            Directory.CreateDirectory(cfgDir);
+            var cfg = Path.Combine(cfgDir, "com.local.stevesurvivor.cfg");
+            if (config != null && !File.Exists(cfg)) File.WriteAllText(cfg, config);
+            return game;
+        }
+
+        // The example host on that folder; it reads the script named in args, or standard input.
+        public static Process Start(string game, string args, bool stdin)
+        {
+            var dir = Path.GetDirectoryName(typeof(Play).Assembly.Location);
+            return Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(dir, "Example.dll") + "\" --game \"" + game + "\" " + args)
+            {
+                RedirectStandardInput = stdin, RedirectStandardOutput = true, RedirectStandardError = !stdin, UseShellExecute = false, WorkingDirectory = dir
+            });
+        }
+
+        // Quiet config with the start kit.
+        public static string Kit(string kit, string more = "") => Quiet + "[Inventario]\nKitInicial = " + kit + "\n" + more;
+
+        // What each `state` of a run printed.
+        public static string[] States(string output) => output.Split("> state").Skip(1).ToArray();
+
+        // What the last run of a command printed, to the end.
+        public static string After(string output, string command) => output.Substring(output.LastIndexOf("> " + command));
     }
 }

@@ -6,7 +6,6 @@ namespace SteveSurvivor.Tests
     // Job 33: each event plays one snd_ take through the winmm stand-in, at Volume x distance x game volume.
     public class SoundTests
     {
-        static string After(string output, string cmd) => output.Substring(output.LastIndexOf("> " + cmd));
 
         // Bread in hand, Secondary held past the 1.6 s eat (without hunger Steve eats at full food).
         const string Eat = "key 1; press SecondarySkill; wait 1.7; state", NoHunger = Play.Quiet + "[Fome]\nAtivar = false\n";
@@ -24,7 +23,7 @@ namespace SteveSurvivor.Tests
         public void ARepeatWithinAFrameIsSwallowed()
         {
             // One charged sword sweep hurts two zombies in the same frame: one zombie_hurt is heard.
-            var output = After(Play.Run("spawn McZombieBody 0.6 0 2; spawn McZombieBody -0.6 0 2; aim 0 0 1; wait 1; tap PrimarySkill; wait 0.3; state"), "state");
+            var output = Play.After(Play.Run("spawn McZombieBody 0.6 0 2; spawn McZombieBody -0.6 0 2; aim 0 0 1; wait 1; tap PrimarySkill; wait 0.3; state"), "state");
             Assert.Contains("sound snd_sweep_1.wav|800", output);
             Assert.Equal(2, Regex.Matches(output, "mob Zombie").Count);
             Assert.DoesNotContain("80/80", output);
@@ -42,7 +41,7 @@ namespace SteveSurvivor.Tests
             var near = output.Substring(0, output.LastIndexOf("> state"));
             Assert.Contains("sound snd_pearl_throw_1.wav|240", near);
             Assert.Contains("sound snd_hit_stone_1.wav|190", near);
-            var far = After(output, "state");
+            var far = Play.After(output, "state");
             Assert.Contains("snd_pearl_throw_1.wav|240", far);
             Assert.DoesNotContain("snd_hit_stone", far);
             Assert.Equal(2, Regex.Matches(far, "drop arrow x1 at 0 0 5.66 stuck").Count);

@@ -9,8 +9,7 @@ namespace SteveSurvivor.Tests
     // through their screens (1280x720, GUI scale 2: panel at 464,194).
     public class StationTests
     {
-        static string Run(string kit, string script, float smelt = 5f) => Play.Run(script, Play.Quiet
-            + "[Inventario]\nKitInicial = " + kit + "\n[Sobrevivencia]\nSegundosPorItemNaFornalha = " + smelt.ToString(CultureInfo.InvariantCulture) + "\n");
+        static string Run(string kit, string script, float smelt = 5f) => Play.Run(script, Play.Kit(kit, "[Sobrevivencia]\nSegundosPorItemNaFornalha = " + smelt.ToString(CultureInfo.InvariantCulture) + "\n"));
 
         // Click positions: inventory hotbar slot i, furnace input/fuel/output.
         static string Slot(int i) => "click " + (496 + 36 * i) + " 494; ";
