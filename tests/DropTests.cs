@@ -22,7 +22,7 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void AKilledMonsterDropsAnItemThatLandsBobsAndIsPickedUpByWalkingOver()
         {
-            using var h = new Live(Q + "ChanceDeSoltar = 1\n");
+            using var h = new Live(Q + "ChanceDeSoltar = 1\nKitInicial = wooden_sword\n");
             var s = Play.States(h.Do("wait 0.1; " + Kill() + "wait 0.6; state; wait 0.6; state"));
             var m = Regex.Match(s[0], @"drop (\w+) x(\d+) ");
             Assert.Single(Regex.Matches(s[0], "drop "));
@@ -32,7 +32,7 @@ namespace SteveSurvivor.Tests
             Assert.All(a, b => Assert.InRange(b[1], 0.1f, 0.4f));
             Assert.True(a.Select(b => b[1]).Distinct().Count() > 1);                // and bobs
             var o = h.Do(FormattableString.Invariant($"tp {a[0][0]} 0 {a[0][2]}; wait 0.3; state"));
-            Assert.Contains("slot 4 " + item + " x" + n, o);
+            Assert.Contains("slot 1 " + item + " x" + n, o);
             Assert.Contains("sound snd_pop_1.wav", o);
             Assert.DoesNotContain("drop ", o);
         }
