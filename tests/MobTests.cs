@@ -17,6 +17,7 @@ namespace SteveSurvivor.Tests
         public Live(string config)
         {
             p = Play.Start(Play.Game(config), "", true);
+            p.StandardInput.WriteLine("seed 1");
         }
 
         // Runs the lines and returns what they printed.

@@ -6,7 +6,8 @@ using System.Linq;
 namespace SteveSurvivor.Tests
 {
     // Runs the example host (the start) in its own process on a fresh game folder, as a player would
-    // run it with a script, and gives back what it printed.
+    // run it with a script, and gives back what it printed. Every run starts with the engine's random
+    // numbers seeded (crits, drops, AI), so a run goes the same way each time.
     public static class Play
     {
         // Config lines written before the start ("[Section]" / "Key = value"); the default turns the
@@ -17,7 +18,7 @@ namespace SteveSurvivor.Tests
         {
             game = Game(config, game);
             var file = Path.Combine(game, "script.txt");
-            File.WriteAllText(file, script.Replace("; ", "\n") + "\nquit\n");
+            File.WriteAllText(file, "seed 1\n" + script.Replace("; ", "\n") + "\nquit\n");
             using var p = Start(game, args + " \"" + file + "\"", false);
             var err = p.StandardError.ReadToEndAsync();
             var output = p.StandardOutput.ReadToEnd();
