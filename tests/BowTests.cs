@@ -7,7 +7,7 @@ namespace SteveSurvivor.Tests
     public class BowTests
     {
         // The bow from `give` lands in slot 2, after 5 arrows; a lemurian 8 m ahead (80 hp, armor 0, 1 hp/s regen).
-        static string Shoot(string ench, string draws) => Read.Run("give bow 1 " + ench + "; key 2; spawn LemurianBody 0 0 8; aimat 0 1.8 8; wait 0.1; state; "
+        static string Shoot(string ench, string draws) => Play.Run("give bow 1 " + ench + "; key 2; spawn LemurianBody 0 0 8; aimat 0 1.8 8; wait 0.1; state; "
             + draws, Play.Quiet + "[Inventario]\nKitInicial = arrow:5\n");
         static float[] Arrows(string o) => Read.All(o, "slot 0", "arrow x");
 
@@ -50,7 +50,7 @@ namespace SteveSurvivor.Tests
         public void ArrowStuckInAWallIsPickedUpUnlessInfinity(string ench)
         {
             // A stone block at cell 0 0 3 (its face at z 2.88), shot at, then walked to.
-            var o = Read.Run("give bow 1 " + ench + "; key 2; aimat 0.5 0 3; wait 0.1; tap SecondarySkill; wait 0.3; key 3; aimat 0.5 0.5 2.88; wait 0.1; "
+            var o = Play.Run("give bow 1 " + ench + "; key 2; aimat 0.5 0 3; wait 0.1; tap SecondarySkill; wait 0.3; key 3; aimat 0.5 0.5 2.88; wait 0.1; "
                 + "press SecondarySkill; wait 1.2; release SecondarySkill; wait 0.5; state; move 0 1; wait 0.4; move 0 0; wait 0.3; state",
                 Play.Quiet + "[Inventario]\nKitInicial = arrow:5,stone\n");
             Assert.Contains("block 0 0 3 stone", o);
@@ -64,7 +64,7 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void SkeletonArrowHurtsThePlayer()
         {
-            var o = Read.Run("wait 0.1; spawn McSkeletonBody 0 0 12" + string.Concat(Enumerable.Repeat("; wait 0.5; state", 10)), Read.NoHunger);
+            var o = Play.Run("wait 0.1; spawn McSkeletonBody 0 0 12" + string.Concat(Enumerable.Repeat("; wait 0.5; state", 10)), Read.NoHunger);
             Assert.Contains("sound snd_pearl_throw_1.wav", o);
             Assert.True(Read.All(o, "player SteveBody").Min() < 125f);
         }

@@ -5,11 +5,9 @@ using Xunit;
 
 namespace SteveSurvivor.Tests
 {
-    // Runs a script with the engine's random numbers seeded (crits, AI), and reads the printed `state`s:
-    // health (or another number after a word) of every line of a body, in order.
+    // Reads the printed `state`s: health (or another number after a word) of every line of a body, in order.
     static class Read
     {
-        public static string Run(string script, string config = Play.Quiet) => Play.Run("seed 1; " + script, config);
         public static float[] All(string o, string who, string what = "health") =>
             Regex.Matches(o, who + @"\S* .*?" + what + @" ?(-?[\d.]+)").Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
         public static float Loss(string o, string who, int i) => All(o, who)[0] - All(o, who)[i];
@@ -25,7 +23,7 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void TapSwingsAtOnceHitsAndSweepsTheMonsterBeside()
         {
-            var o = Read.Run(Two + "tap PrimarySkill; wait 0.1; state", Play.Quiet + "[Fome]\nCansaco = 40\n");
+            var o = Play.Run(Two + "tap PrimarySkill; wait 0.1; state", Play.Quiet + "[Fome]\nCansaco = 40\n");
             Assert.InRange(Read.Loss(o, "LemurianBody", 1), 35.5f, 36.1f); // 12 x 4 x 0.5 + sweep 12 x 0.5 x (1 + 4 x 0.25)
             Assert.InRange(Read.Loss(o, "BeetleBody", 1), 11.5f, 12.1f);
             Assert.Contains("sound snd_sweep_1.wav", o);
@@ -35,13 +33,13 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void ChargeRefillsBetweenSwingsAndAHeldButtonWaitsForIt()
         {
-            var o = Read.Run(Two + "tap PrimarySkill; wait 0.2; screen; wait 0.1; state; tap PrimarySkill; wait 0.1; state");
+            var o = Play.Run(Two + "tap PrimarySkill; wait 0.2; screen; wait 0.1; state; tap PrimarySkill; wait 0.1; state");
             Assert.Contains("texSteve_gui_attack_progress.png 624 378 10.24 8", o); // 0.2 s of 0.625 s under the crosshair
             // 0.32 s after the first: 24 x (0.2 + 0.8 x 0.512^2), no sweep
             Assert.InRange(Read.Loss(o, "LemurianBody", 2) - Read.Loss(o, "LemurianBody", 1), 9.6f, 10.1f);
             Assert.Equal(Read.All(o, "BeetleBody")[1] + 0.1f, Read.All(o, "BeetleBody")[2], 1);
 
-            o = Read.Run(Two + "press PrimarySkill; wait 0.4; state; wait 0.4; state; wait 0.2; state");
+            o = Play.Run(Two + "press PrimarySkill; wait 0.4; state; wait 0.4; state; wait 0.2; state");
             var hp = Read.All(o, "LemurianBody");
             Assert.Equal(hp[1] + 0.4f, hp[2], 1); // the held swing waits for 95 % of the charge
             Assert.InRange(hp[2] - hp[3], 33.8f, 34.6f); // 24 x (0.2 + 0.8 x 0.95^2) + sweep 12
@@ -53,7 +51,7 @@ namespace SteveSurvivor.Tests
         [InlineData("press UtilitySkill; wait 0.2", "strong", 24f)]    // sneaking: no sweep
         public void FullSwingChoosesCritKnockbackOrNoSweep(string setup, string sound, float loss)
         {
-            var o = Read.Run(Two + setup + "; aim 0 -0.3 1; tap PrimarySkill; wait 0.06; state; wait 0.3; state");
+            var o = Play.Run(Two + setup + "; aim 0 -0.3 1; tap PrimarySkill; wait 0.06; state; wait 0.3; state");
             Assert.InRange(Read.Loss(o, "LemurianBody", 1), loss - 0.5f, loss + 0.1f);
             Assert.Contains("sound snd_" + sound + "_1.wav", o);
             Assert.Equal(80f, Read.All(o, "BeetleBody")[1]);
@@ -64,7 +62,7 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void NoSwingAtAnAimedBlockOrWithTheInventoryOpen()
         {
-            var o = Read.Run("wait 0.1; key 2; aimat 0.5 0 2; wait 0.1; tap SecondarySkill; wait 0.3; key 1; spawn LemurianBody 2 0 2.4; "
+            var o = Play.Run("wait 0.1; key 2; aimat 0.5 0 2; wait 0.1; tap SecondarySkill; wait 0.3; key 1; spawn LemurianBody 2 0 2.4; "
                 + "aimat 0.48 0.96 2.4; wait 0.2; tap PrimarySkill; wait 0.3; state; aimat 2 1 2.4; key I; wait 0.1; tap PrimarySkill; wait 0.3; state; "
                 + "key Escape; wait 0.1; tap PrimarySkill; wait 0.1; state", Play.Quiet + "[Inventario]\nKitInicial = wooden_sword,stone\n");
             Assert.Contains("block 0 0 2 stone", o);
@@ -80,7 +78,7 @@ namespace SteveSurvivor.Tests
         [InlineData("knockback:2", 36f, 12f)]
         public void EnchantedSwordSwing(string ench, float lemurian, float beetle)
         {
-            var o = Read.Run("give wooden_sword 1 " + ench + "; " + Two + "tap PrimarySkill; wait 1; state",
+            var o = Play.Run("give wooden_sword 1 " + ench + "; " + Two + "tap PrimarySkill; wait 1; state",
                 Play.Quiet + "[Inventario]\nKitInicial = \n");
             Assert.InRange(Read.Loss(o, "LemurianBody", 1) + 1f, lemurian - 0.6f, lemurian + 0.6f);
             Assert.InRange(Read.Loss(o, "BeetleBody", 1) + 1f, beetle - 0.3f, beetle + 0.3f);
@@ -91,7 +89,7 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void ShieldInTheOffHandBlocksAZombieInFront()
         {
-            var o = Read.Run("wait 0.1; tap SpecialSkill; wait 0.1; key 2; spawn McZombieBody 0 0 3; aimat 0 1 3; press SecondarySkill; wait 3; state",
+            var o = Play.Run("wait 0.1; tap SpecialSkill; wait 0.1; key 2; spawn McZombieBody 0 0 3; aimat 0 1 3; press SecondarySkill; wait 3; state",
                 Read.NoHunger + "[Inventario]\nKitInicial = shield,wooden_sword\n");
             Assert.Contains("offhand shield x1", o);
             Assert.Contains("held wooden_sword blocking", o);
@@ -102,7 +100,7 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void ShieldTakesAHitFromBehindAndHalfOfABossHitInFront()
         {
-            float Hit(string kind, string aim) => 130f - Read.All(Read.Run("wait 0.1; spawn McZombieBody 0 0 2 " + kind + "; aim " + aim
+            float Hit(string kind, string aim) => 130f - Read.All(Play.Run("wait 0.1; spawn McZombieBody 0 0 2 " + kind + "; aim " + aim
                 + "; press SecondarySkill" + string.Concat(Enumerable.Repeat("; wait 0.1; state", 25)), Read.NoHunger + "[Inventario]\nKitInicial = shield\n"),
                 "player SteveBody").First(h => h < 130f);
             float behind = Hit("", "0 0 -1");
@@ -113,7 +111,7 @@ namespace SteveSurvivor.Tests
         [Fact]
         public void FeatherFallingBootsCutFallDamage()
         {
-            float Loss(string ench) => 130f - Read.All(Read.Run("wait 0.1; give leather_boots 1 " + ench
+            float Loss(string ench) => 130f - Read.All(Play.Run("wait 0.1; give leather_boots 1 " + ench
                 + "; key 1; wait 0.1; tap SecondarySkill; wait 0.1; tp 0 40 0; wait 2.5; state", Read.NoHunger + "[Inventario]\nKitInicial = \n"), "player SteveBody")[0];
             float plain = Loss(""), four = Loss("feather_falling:4");
             Assert.True(plain > 30f);
