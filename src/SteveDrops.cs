@@ -174,7 +174,7 @@ namespace SteveSurvivor
             if (!NetworkServer.active || server.Count == 0) return;
             var steveIdx = BodyCatalog.FindBodyIndex("SteveBody");
             List<uint> taken = null;
-            foreach (var kv in server)
+            foreach (var kv in new List<KeyValuePair<uint, Drop>>(server)) // a copy: a pick may throw a drop back at once
             {
                 var d = kv.Value;
                 if (Time.time - d.born > Despawn)

@@ -73,17 +73,21 @@ namespace SteveSurvivor.Tests
             Assert.Contains("slot 4 elytra x1", h.Do("wait 0.3; state"));
         }
 
-        // A full inventory takes nothing: the picked stack is thrown back down.
+        // A full inventory takes nothing: the picked stack is thrown back down once, with no error, and is
+        // picked whole once a slot is free (the kit's 48 arrows, thrown and walked over).
         [Fact]
         public void AFullInventoryThrowsThePickedStackBack()
         {
-            using var h = new Live(Q + "ChanceDeSoltar = 1\nKitInicial = " + string.Join(",", Enumerable.Repeat("wooden_sword", 36)) + "\n");
-            var o = h.Do("wait 0.1; " + Kill() + "wait 0.5; state");
-            var m = Regex.Match(o, @"drop (\w+) x\d+ at (\S+) \S+ (\S+)");
-            o = h.Do("tp " + m.Groups[2].Value + " 0 " + m.Groups[3].Value + "; wait 0.5; state");
+            using var h = new Live(Q);
+            var o = h.Do("wait 0.5; key 4; hold LeftControl; key G; release LeftControl; wait 2; give stone 2304; move 0 1; wait 0.5; move 0 0; wait 0.1; state");
             Assert.Contains("sound snd_pop_1.wav", o);
-            Assert.Contains("slot 35 wooden_sword x1", o);
-            Assert.Contains("drop " + m.Groups[1].Value, o);
+            Assert.Contains("slot 35 stone x64", o);
+            Assert.Single(Regex.Matches(o, "drop "));
+            var a = At(o, "arrow");
+            o += h.Do(FormattableString.Invariant($"key 4; hold LeftControl; key G; release LeftControl; tp {a[0]} 0 {a[2]}; wait 2; state"));
+            Assert.DoesNotContain("Exception", o);
+            Assert.Single(Regex.Matches(Play.After(o, "state"), "arrow x"));
+            Assert.Contains("slot 3 arrow x48", Play.After(o, "state"));
         }
 
         // Kills give the killer's Steve XP by orbs: 5 for a monster, 30 for a boss; levels by the curve
