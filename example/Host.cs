@@ -124,7 +124,7 @@ namespace Example
                         break;
                     case "stage": HostGame.NextStage(); break;
                     case "give": SteveInventory.Of(Body).Add(new McStack(McItems.Id(a[1]), a.Length > 2 ? int.Parse(a[2]) : 1, a.Length > 3 ? a[3] : null)); break;
-                    case "seed": UnityEngine.Random.InitState(int.Parse(a[1])); break;
+                    case "seed": UnityEngine.Random.InitState(int.Parse(a[1])); RoR2Application.rng = new Xoroshiro128Plus((ulong)int.Parse(a[1])); break;
                     case "volume_master": case "volume_sfx": RoR2.Console.instance.FindConVar(a[0]).SetString(a[1]); break;
                     case "survivors": Survivors(); break;
                     case "state": State(); break;

@@ -59,14 +59,17 @@ namespace SteveSurvivor.Tests
             throw new Exception("30 bones did not tame the wolf");
         }
 
-        // Job 28: the nine mobs are built; a herd 4 s into the stage; hostiles from 30 s, 20-40 m away, up to the cap.
+        // Job 28: the nine mobs are built; a herd 4 s into the stage; hostiles from 30 s, 20-40 m away, up to the cap;
+        // the seeded script places them the same way on a second run.
         [Fact]
         public void AnimalsComeInHerdsAndHostilesEveryIntervalUpToTheCap()
         {
-            var o = Play.Run("wait 3.9; state; wait 0.2; state; wait 25.8; state; wait 0.2; state" + string.Concat(Enumerable.Repeat("; wait 3; state", 5)),
-                Base + "[Mobs]\nAnimais = 5\nLimiteDeInimigos = 2\nSegundosEntreInimigos = 1\n");
+            string script = "wait 3.9; state; wait 0.2; state; wait 25.8; state; wait 0.2; state" + string.Concat(Enumerable.Repeat("; wait 3; state", 5)),
+                config = Base + "[Mobs]\nAnimais = 5\nLimiteDeInimigos = 2\nSegundosEntreInimigos = 1\n";
+            var o = Play.Run(script, config);
             Assert.Contains("9 mobs do Minecraft prontos.", o);
             var s = Play.States(o);
+            Assert.Equal(s, Play.States(Play.Run(script, config)));
             int Count(int i, string kinds) => Regex.Matches(s[i], "mob (" + kinds + ")").Count;
             const string Animal = "Pig|Cow|Chicken|Sheep|Wolf", Hostile = "Zombie|Skeleton|Creeper|Spider";
             Assert.Equal(new[] { 0, 5, 0 }, new[] { Count(0, "\\w+"), Count(1, Animal), Count(2, Hostile) });
