@@ -80,6 +80,16 @@ namespace SteveSurvivor.Tests
             Assert.True(later.All(n => n <= 2) && later.Contains(2), string.Join(",", later));
         }
 
+        // Job 28: minutes on, the wandering herd is still on the stage's ground, kept in by its walls.
+        [Fact]
+        public void TheHerdStaysOnTheStage()
+        {
+            var herd = Regex.Matches(Play.Run("wait 160; state", Base), @"pos (\S+) (\S+) (\S+) mob (Pig|Cow|Chicken|Sheep|Wolf)").Select(m => m.Groups.Values
+                .Skip(1).Take(3).Select(g => Math.Abs(float.Parse(g.Value, CultureInfo.InvariantCulture))).ToArray()).ToArray();
+            Assert.NotEmpty(herd);
+            Assert.All(herd, p => Assert.True(p[0] < 101f && p[1] < 3f && p[2] < 101f, string.Join(" ", p)));
+        }
+
         // Zombies walk up and hit, spiders leap at the player, skeletons back off to keep their distance.
         [Fact]
         public void HostilesChaseLeapOrKeepTheirDistance()

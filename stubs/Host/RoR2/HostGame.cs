@@ -1,5 +1,5 @@
 // Stand-in for the game's code (RoR2): what the game does around a run, for the example host:
-// starting a run with a local player of a chosen survivor, loading a flat stage (ground collider, node
+// starting a run with a local player of a chosen survivor, loading a flat stage (ground and wall colliders, node
 // graph, scene info, director, stage events), moving to the next stage, ending the run, the player's
 // stick and aim, and spawning a monster by name as the dev console does.
 using System;
@@ -158,8 +158,9 @@ namespace RoR2
 
         static GameObject Keep(GameObject g) { runObjects.Add(g); return g; }
 
-        // A flat stage: ground on the world layer covering x, z in [-100, 100] with its top at y = 0, a ground
-        // node every 5 m, the scene's info, director and stage; the players' bodies at the origin.
+        // A flat stage: ground on the world layer covering x, z in [-100, 100] with its top at y = 0, closed in
+        // by 50 m walls along its four edges, a ground node every 5 m, the scene's info, director and stage; the
+        // players' bodies at the origin.
         static void LoadStage()
         {
             stageCount++;
@@ -172,6 +173,13 @@ namespace RoR2
             sceneFirstId = ground.GetInstanceID();
             ground.transform.position = new Vector3(0f, -5f, 0f);
             ground.AddComponent<BoxCollider>().size = new Vector3(2f * GroundHalfSize, 10f, 2f * GroundHalfSize);
+            // Walls close it in as a game stage's terrain does: 1 m out from the rim, so that a body at a rim node is
+            // not inside one, each on a 1 m footing that carries the ground out to it.
+            foreach (var (x, z) in new[] { (1f, 0f), (-1f, 0f), (0f, 1f), (0f, -1f) })
+            {
+                Wall("Wall", new Vector3(x, 0f, z) * (GroundHalfSize + 2f) + Vector3.up * 20f, x != 0f, 2f, 60f);
+                Wall("WallFooting", new Vector3(x, 0f, z) * (GroundHalfSize + 0.5f) + Vector3.down * 5f, x != 0f, 1f, 10f);
+            }
 
             var points = new List<Vector3>();
             for (float x = -GroundHalfSize; x <= GroundHalfSize + 0.01f; x += NodeSpacing)
@@ -191,6 +199,15 @@ namespace RoR2
                 var body = pc && pc.master ? pc.master.SpawnBody(Vector3.zero, Quaternion.identity) : null;
                 if (body) TeleportHelper.TeleportBody(body, Vector3.zero);
             }
+        }
+
+        // A box on the world layer along one edge of the stage (across x, or across z), past both corners.
+        static void Wall(string name, Vector3 at, bool acrossX, float thick, float high)
+        {
+            var wall = new GameObject(name) { layer = LayerIndex.world.intVal };
+            wall.transform.position = at;
+            float length = 2f * GroundHalfSize + 6f;
+            wall.AddComponent<BoxCollider>().size = acrossX ? new Vector3(thick, high, length) : new Vector3(length, high, thick);
         }
 
         // Destroys every root object made since the stage loaded, except the run's own.
