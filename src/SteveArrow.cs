@@ -1,6 +1,6 @@
+using R2API.Networking;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace SteveSurvivor
 {
@@ -119,7 +119,7 @@ namespace SteveSurvivor
 
         private void Hurt(HurtBox hb, Vector3 point, Vector3 dir)
         {
-            if (authority && NetworkServer.active && damage > 0f)
+            if (authority && damage > 0f)
             {
                 var info = new DamageInfo
                 {
@@ -133,10 +133,7 @@ namespace SteveSurvivor
                     damageColorIndex = DamageColorIndex.Default
                 };
                 info.damageType = DamageType.Generic | (onFire ? DamageType.IgniteOnHit : 0);
-                var target = hb.healthComponent.gameObject;
-                hb.healthComponent.TakeDamage(info);
-                GlobalEventManager.instance.OnHitEnemy(info, target);
-                GlobalEventManager.instance.OnHitAll(info, target);
+                info.DealDamage(hb, true, true, true); // through the server, from a client too
             }
             if (crit)
             {

@@ -1,10 +1,12 @@
 // Stand-in for the R2API modding library (R2API, R2API.Networking, R2API.ContentManagement):
-// messages, prefab cloning, language tokens, content registration, skins and the stat hook.
+// messages, damage dealt through the server, prefab cloning, language tokens, content registration, skins and
+// the stat hook.
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
 using EntityStates;
 using R2API.Networking;
+using R2API.Networking.Interfaces;
 using RoR2;
 using RoR2.Skills;
 using UnityEngine;
@@ -22,6 +24,66 @@ namespace R2API.Networking
 
         public static bool RegisterMessageType<TMessage>() where TMessage : Interfaces.INetMessage, new()
             => Registered.Add(typeof(TMessage));
+    }
+
+    public static class NetworkingHelpers
+    {
+        static NetworkingHelpers() => NetworkingAPI.RegisterMessageType<DamageMessage>();
+
+        // The server deals the damage at once; anywhere else it goes to the server as a message, which deals it there.
+        public static void DealDamage(this DamageInfo damage, HurtBox target, bool callDamage, bool callHitEnemy, bool callHitWorld)
+        {
+            var hc = target ? target.healthComponent : null;
+            if (NetworkServer.active) Deal(damage, hc, callDamage, callHitEnemy, callHitWorld);
+            else new DamageMessage { damage = damage, target = Id(hc ? hc.gameObject : null), callDamage = callDamage, callHitEnemy = callHitEnemy, callHitWorld = callHitWorld }
+                .Send(NetworkDestination.Server);
+        }
+
+        static void Deal(DamageInfo damage, HealthComponent hc, bool callDamage, bool callHitEnemy, bool callHitWorld)
+        {
+            if (!hc) return;
+            if (callDamage) hc.TakeDamage(damage);
+            if (callHitEnemy) GlobalEventManager.instance.OnHitEnemy(damage, hc.gameObject);
+            if (callHitWorld) GlobalEventManager.instance.OnHitAll(damage, hc.gameObject);
+        }
+
+        static NetworkInstanceId Id(GameObject g)
+        {
+            var id = g ? g.GetComponent<NetworkIdentity>() : null;
+            return id ? id.netId : NetworkInstanceId.Invalid;
+        }
+
+        // The damage, its target's network object and which calls to make.
+        class DamageMessage : INetMessage
+        {
+            public DamageInfo damage = new DamageInfo();
+            public NetworkInstanceId target;
+            public bool callDamage, callHitEnemy, callHitWorld;
+
+            public void Serialize(NetworkWriter w)
+            {
+                w.Write(Id(damage.attacker)); w.Write(Id(damage.inflictor)); w.Write(damage.damage); w.Write(damage.crit);
+                w.Write(damage.position); w.Write(damage.force); w.Write(damage.procCoefficient); w.Write((uint)damage.damageType.damageType);
+                w.Write((byte)damage.damageType.damageSource); w.Write((byte)damage.damageColorIndex); w.Write(target);
+                w.Write(callDamage); w.Write(callHitEnemy); w.Write(callHitWorld);
+            }
+
+            public void Deserialize(NetworkReader r)
+            {
+                damage.attacker = Util.FindNetworkObject(r.ReadNetworkId()); damage.inflictor = Util.FindNetworkObject(r.ReadNetworkId());
+                damage.damage = r.ReadSingle(); damage.crit = r.ReadBoolean(); damage.position = r.ReadVector3(); damage.force = r.ReadVector3();
+                damage.procCoefficient = r.ReadSingle();
+                damage.damageType = new DamageTypeCombo((DamageType)r.ReadUInt32(), (DamageSource)r.ReadByte());
+                damage.damageColorIndex = (DamageColorIndex)r.ReadByte(); target = r.ReadNetworkId();
+                callDamage = r.ReadBoolean(); callHitEnemy = r.ReadBoolean(); callHitWorld = r.ReadBoolean();
+            }
+
+            public void OnReceived()
+            {
+                var o = Util.FindNetworkObject(target);
+                Deal(damage, o ? o.GetComponent<HealthComponent>() : null, callDamage, callHitEnemy, callHitWorld);
+            }
+        }
     }
 }
 
