@@ -104,16 +104,25 @@ namespace SteveSurvivor
         // cada ingrediente da receita num slot distinto, sobra no slot ou fora dela = sem receita
         private static bool Shapeless(Recipe r, McStack[] grid)
         {
-            var used = new bool[r.cells.Length];
-            foreach (var s in grid)
+            var used = new int[r.cells.Length];   // slot da grelha + 1 que ocupa cada ingrediente; 0 = livre
+            for (int g = 0; g < grid.Length; g++)
             {
-                if (s.Empty) continue;
-                bool placed = false;
-                for (int i = 0; i < r.cells.Length && !placed; i++)
-                    if (!used[i] && r.cells[i] != null && r.cells[i].Contains(s.id)) { used[i] = true; placed = true; }
-                if (!placed) return false;
+                if (grid[g].Empty) continue;
+                if (!Place(r, grid, g, used, new bool[used.Length])) return false;
             }
             return true;
+        }
+
+        // o item vai a um ingrediente livre, ou a um ocupado cujo item possa mudar para outro
+        private static bool Place(Recipe r, McStack[] grid, int g, int[] used, bool[] seen)
+        {
+            for (int i = 0; i < r.cells.Length; i++)
+                if (!seen[i] && r.cells[i] != null && r.cells[i].Contains(grid[g].id))
+                {
+                    seen[i] = true;
+                    if (used[i] == 0 || Place(r, grid, used[i] - 1, used, seen)) { used[i] = g + 1; return true; }
+                }
+            return false;
         }
 
         public static void Consume(McStack[] grid)

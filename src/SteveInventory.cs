@@ -43,8 +43,9 @@ namespace SteveSurvivor
         // progression + enchanting
         public int xpLevel;
         public float xpPoints;               // progress toward the next level
-        /// <summary>The enchantment seed for the table's offers.</summary>
-        public int enchantSeed = Random.Range(1, int.MaxValue);
+        /// <summary>The enchantment seed for the table's offers (drawn in Awake: Unity forbids Random in a field initializer).</summary>
+        public int enchantSeed;
+        private void Awake() => enchantSeed = Random.Range(1, int.MaxValue);
         /// <summary>XP needed to go from the current level to the next (Minecraft Java curve).</summary>
         public int XpToNext => xpLevel >= 30 ? 9 * xpLevel - 158 : (xpLevel >= 15 ? 5 * xpLevel - 38 : 2 * xpLevel + 7);
 

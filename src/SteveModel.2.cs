@@ -40,6 +40,7 @@ namespace SteveSurvivor
 
         const int Chunk = 900;
         const int MaxBytes = 60000; // tamanho maximo do PNG de skin
+        const int MaxSide = 1024;   // largura e altura maximas da skin (64 x 16, HD)
 
         public static void Install(BepInEx.BaseUnityPlugin p)
         {
@@ -125,7 +126,10 @@ namespace SteveSurvivor
         public static Texture2D Decode(byte[] png, out bool slim)
         {
             slim = false;
-            if (png == null) return null;
+            // largura e altura lidas do cabecalho do PNG (IHDR) antes de decodificar: um PNG pequeno
+            // pode declarar uma imagem enorme
+            if (png == null || png.Length < 24 || System.Text.Encoding.ASCII.GetString(png, 12, 4) != "IHDR"
+                || Side(png, 16) > MaxSide || Side(png, 20) > MaxSide) return null;
 
             var src = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             if (!ImageConversion.LoadImage(src, png) || src.width < 64 || (src.height != src.width && src.height * 2 != src.width))
@@ -161,6 +165,8 @@ namespace SteveSurvivor
                     if (tex.GetPixel(x * u, tex.height - 1 - y * u).a > 0.1f) slim = false;
             return tex;
         }
+
+        static uint Side(byte[] b, int i) => (uint)(b[i] << 24 | b[i + 1] << 16 | b[i + 2] << 8 | b[i + 3]);
 
         static void Copy(Texture2D t, int sx, int sy, int dx, int dy, int w, int h, int u)
         {
@@ -209,6 +215,7 @@ namespace SteveSurvivor
             foreach (var p in parts) all.AddRange(p);
             pending.Remove(body);
             Texture2D tex = Decode(all.ToArray(), out bool s);
+            if (tex && Remote.TryGetValue(body, out var old) && old.tex) Object.Destroy(old.tex);
             if (tex) Remote[body] = (tex, slim, version);
         }
 

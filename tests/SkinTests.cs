@@ -100,11 +100,17 @@ namespace SteveSurvivor.Tests
         public void AnotherPlayersSkinIsPutTogetherFromItsPieces()
         {
             const string chunk = "send MsgSkinChunk version=1 total=2 slim=true ";
+            // then a small PNG of a 2048x2048 image, which is refused before it is decoded
+            var huge = Png(2048, 2048, (x, y) => Green);
+            int n = (huge.Length + 899) / 900;
+            var big = string.Concat(Enumerable.Range(0, n).Select(i => $"send MsgSkinChunk body=SteveBody version=2 total={n} index={i} data=big.png@{i * 900}+900; "));
             var o = Run("join 3 0 3; wait 0.1; " + chunk + "body=SteveBody index=1 data=r.png@900; wait 0.1; model SteveBody; "
-                + chunk + "body=SteveBody index=0 data=r.png@0+900; wait 0.1; model SteveBody; model", "", ("/r.png", Flat(Red, 64, 1000)));
+                + chunk + "body=SteveBody index=0 data=r.png@0+900; wait 0.1; model SteveBody; model; " + big + "wait 0.1; model SteveBody", "",
+                ("/r.png", Flat(Red, 64, 1000)), ("/big.png", huge));
             var other = Part(o, "Head", "model SteveBody");
             Assert.EndsWith("tex texSteve_skin_steve.png 64x64 #808080ff", other[0]);
             Assert.EndsWith("tex texSteveSkinCustom 64x64 #ff0000ff", other[1]);
+            Assert.EndsWith("tex texSteveSkinCustom 64x64 #ff0000ff", other[2]);
             Assert.Contains("meshSteveArmRSlim", Part(o, "ArmR", "model SteveBody")[1]);
             Assert.EndsWith("#808080ff", Part(o, "Head")[0]);
             Assert.DoesNotContain("Exception", o);
