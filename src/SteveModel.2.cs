@@ -115,6 +115,7 @@ namespace SteveSurvivor
             if (SlimMode.Value == 1) slim = true;
             else if (SlimMode.Value == 2) slim = false;
 
+            if (Local) Object.Destroy(Local);
             Local = tex;
             LocalSlim = slim;
             Version++;
