@@ -22,13 +22,13 @@ namespace SteveSurvivor
         public static Texture2D Tex(string file)
         {
             if (textures.TryGetValue(file, out var t)) return t;
-            var bytes = Dir == null ? null : Path.Combine(Dir, file);
+            var path = Dir == null ? null : Path.Combine(Dir, file);
             t = null;
-            if (bytes != null && File.Exists(bytes))
+            if (path != null && File.Exists(path))
             {
                 // LoadImage resizes this 2x2 placeholder to the file's own dimensions.
                 t = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                ImageConversion.LoadImage(t, File.ReadAllBytes(bytes));
+                ImageConversion.LoadImage(t, File.ReadAllBytes(path));
                 t.filterMode = FilterMode.Point;          // pixel art
                 t.wrapMode = TextureWrapMode.Clamp;
                 t.name = "texSteve_" + file;
@@ -64,7 +64,7 @@ namespace SteveSurvivor
             if (!src) return null;
             int w = src.width * scale, h = src.height * scale;
             var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
-            var sp = (Color32[])src.GetPixels32();
+            var sp = src.GetPixels32();
             var op = new Color32[w * h];
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
