@@ -430,9 +430,9 @@ namespace SteveSurvivor
             {
                 // Flame height runs from 1 to 14 pixels. burnLeft/burnMax = 0.5 gives ceil(6.5) +
                 // 1 = 8, drawn from y 42 to 50. Max(…, 0.01) avoids dividing by zero.
-                float f2 = Mathf.Ceil(Mathf.Clamp01(f.burnLeft / Mathf.Max(f.burnMax, 0.01f)) * 13f) + 1f;
-                GUI.DrawTextureWithTexCoords(new Rect(x0 + 56 * s, y0 + (50f - f2) * s, 14 * s, f2 * s), lit,
-                    new Rect(0, 0, 1f, f2 / 14f));
+                float flame = Mathf.Ceil(Mathf.Clamp01(f.burnLeft / Mathf.Max(f.burnMax, 0.01f)) * 13f) + 1f;
+                GUI.DrawTextureWithTexCoords(new Rect(x0 + 56 * s, y0 + (50f - flame) * s, 14 * s, flame * s), lit,
+                    new Rect(0, 0, 1f, flame / 14f));
             }
             if (f.cook > 0 && burn)                                       // seta acende da esquerda pra direita
             {
@@ -540,16 +540,16 @@ namespace SteveSurvivor
             if (shift && inv.cursor.Empty && !st.Empty)
             {
                 arr[slot] = McStack.None;
-                int left2;
+                int left;
                 // Shift in the player inventory moves to the other half: hotbar 0-8 goes to 9-35,
                 // and 9-35 goes to the hotbar. Whatever does not fit stays in the source slot.
                 if (inventory)                                   // exatamente a outra metade (9-35 / 0-8)
                 {
                     int from = slot < 9 ? 9 : 0, to = slot < 9 ? 36 : 9;
-                    left2 = Insert(st, from, to);
+                    left = Insert(st, from, to);
                 }
-                else left2 = inv.Add(st);                        // caixa -> inventario inteiro
-                if (left2 > 0) arr[slot] = new McStack(st.id, left2, st.ench);
+                else left = inv.Add(st);                        // caixa -> inventario inteiro
+                if (left > 0) arr[slot] = new McStack(st.id, left, st.ench);
                 return;
             }
             if (button == 0)
@@ -746,8 +746,8 @@ namespace SteveSurvivor
             // and 6 empty icons.
             if (ap > 0 && armorFull) for (int i = 0; i < 10; i++)
                 {
-                    Texture2D a2 = ap >= i * 2 + 2 ? armorFull : (ap == i * 2 + 1 ? armorHalf : armorEmpty);
-                    if (a2) GUI.DrawTexture(new Rect(x + i * 8 * s, topRow, 9 * s, 9 * s), a2);
+                    Texture2D icon = ap >= i * 2 + 2 ? armorFull : (ap == i * 2 + 1 ? armorHalf : armorEmpty);
+                    if (icon) GUI.DrawTexture(new Rect(x + i * 8 * s, topRow, 9 * s, 9 * s), icon);
                 }
             // comida (cima-direita da hotbar)
             if (SteveHunger.Enabled && foodFull)
@@ -848,11 +848,11 @@ namespace SteveSurvivor
         static bool dollSlim;
 
         // acumula uma caixa no pivot local (em pixels de modelo; escala no uso)
-        internal static void bo(Vector3 pivot, Vector3 min, Vector3 size, int u, int v, int ou, int ov, float over, bool head = false)
+        internal static void AddDollBox(Vector3 pivot, Vector3 min, Vector3 size, int u, int v, int ou, int ov, float over, bool head = false)
         {
             // pivot is scaled by 0.06 here. The second box uses the overlay UV origin (ou, ov) and
             // the "over" value on a 64x64 skin.
-            DollPart p = new DollPart { pivot = pivot * 0.06f, head = head };
+            DollPart p = new DollPart { pivot = pivot * SteveModel.PX, head = head };
             SteveModel.AddBox(p.V, p.UV, p.T, min, size, u, v, 0f);
             SteveModel.AddBox(p.V, p.UV, p.T, min, size, ou, ov, over, 64, 64);
             doll.Add(p);
@@ -865,12 +865,12 @@ namespace SteveSurvivor
             // Slim skins use 3-pixel-wide arms, and the left arm's min x moves from -3 to -2 to
             // match.
             int arm = dollSlim ? 3 : 4;
-            bo(new Vector3(0, 24, 0), new Vector3(-4, -12, -2), new Vector3(8, 12, 4), 16, 16, 16, 32, 0.25f);       // corpo
-            bo(new Vector3(5, 22, 0), new Vector3(-1, -10, -2), new Vector3(arm, 12, 4), 40, 16, 40, 32, 0.25f);      // braco D
-            bo(new Vector3(-5, 22, 0), new Vector3(dollSlim ? -2 : -3, -10, -2), new Vector3(arm, 12, 4), 32, 48, 48, 48, 0.25f); // braco E
-            bo(new Vector3(1.9f, 12, 0), new Vector3(-2, -12, -2), new Vector3(4, 12, 4), 0, 16, 0, 32, 0.25f);      // perna D
-            bo(new Vector3(-1.9f, 12, 0), new Vector3(-2, -12, -2), new Vector3(4, 12, 4), 16, 48, 0, 48, 0.25f);    // perna E
-            bo(new Vector3(0, 24, 0), new Vector3(-4, 0, -4), new Vector3(8, 8, 8), 0, 0, 32, 0, 0.5f, true);        // cabeca
+            AddDollBox(new Vector3(0, 24, 0), new Vector3(-4, -12, -2), new Vector3(8, 12, 4), 16, 16, 16, 32, 0.25f);       // corpo
+            AddDollBox(new Vector3(5, 22, 0), new Vector3(-1, -10, -2), new Vector3(arm, 12, 4), 40, 16, 40, 32, 0.25f);      // braco D
+            AddDollBox(new Vector3(-5, 22, 0), new Vector3(dollSlim ? -2 : -3, -10, -2), new Vector3(arm, 12, 4), 32, 48, 48, 48, 0.25f); // braco E
+            AddDollBox(new Vector3(1.9f, 12, 0), new Vector3(-2, -12, -2), new Vector3(4, 12, 4), 0, 16, 0, 32, 0.25f);      // perna D
+            AddDollBox(new Vector3(-1.9f, 12, 0), new Vector3(-2, -12, -2), new Vector3(4, 12, 4), 16, 48, 0, 48, 0.25f);    // perna E
+            AddDollBox(new Vector3(0, 24, 0), new Vector3(-4, 0, -4), new Vector3(8, 8, 8), 0, 0, 32, 0, 0.5f, true);        // cabeca
         }
 
         struct DollFace { public Vector2 tl, tr, bl; public Rect uv; public float z; }
@@ -886,16 +886,15 @@ namespace SteveSurvivor
             float aimY = feet - 28f * unit;                 // ~centro vertical do boneco
             float dx = (mouse.x - cx) / s, dy = (mouse.y - aimY) / s;
             // Atan keeps the angles bounded at about ±31°. At dx = 40, the body turns about 15.7°
-            // and the head about 31.4°, because qHead's yaw, pitchH - yaw, is applied on top of
+            // and the head about 31.4°, because qHead's yaw, headYaw - yaw, is applied on top of
             // qBody.
             float yaw = -Mathf.Atan(dx / 40f) * 20f;        // cabeca segue o mouse
-            float pitchH = -Mathf.Atan(dx / 40f) * 40f;
+            float headYaw = -Mathf.Atan(dx / 40f) * 40f;
             float pitch = Mathf.Atan(dy / 40f) * 20f;
             var qBody = Quaternion.Euler(0, yaw, 0);
-            var qHead = Quaternion.Euler(pitch, pitchH - yaw, 0);
-            float px = 0.06f;                               // 1 unidade = 0.06 * pixel de tela
+            var qHead = Quaternion.Euler(pitch, headYaw - yaw, 0);
             // The projection is orthographic: z is dropped and x is mirrored around the center.
-            Vector2 S(Vector3 p) => new Vector2(cx - p.x / px * unit, feet - p.y / px * unit);
+            Vector2 S(Vector3 p) => new Vector2(cx - p.x / SteveModel.PX * unit, feet - p.y / SteveModel.PX * unit);
             dollFaces.Clear();
             foreach (var p in doll)
             {
@@ -931,8 +930,7 @@ namespace SteveSurvivor
         // troca de skin local, ao vivo
         void DrawSkinButton(float x0, float y0, float s)
         {
-            string n = SteveSkin.Name;
-            string lbl = "Skin: " + n;
+            string lbl = "Skin: " + SteveSkin.Name;
             float w = Mathf.Max(TextWidth(lbl, s), TextWidth("clique para trocar", s)) + 10 * s;
             float h = 26 * s, bx = x0 + 180 * s, by = y0 + 2 * s;
             Rect r = new Rect(bx, by, w, h);
@@ -1094,8 +1092,8 @@ namespace SteveSurvivor
                 // i+1 levels: an option costing 30 needs level 30 and takes 3 levels and 3 lapis.
                 bool avail = canEnch && cost > 0 && inv.xpLevel >= cost && lapis >= i + 1;
                 bool hov = avail && r.Contains(mouse);
-                var slotTexX = !avail ? slotOff : (hov ? slotHi : slotTex);
-                if (slotTexX) GUI.DrawTexture(r, slotTexX);
+                var optionTex = !avail ? slotOff : (hov ? slotHi : slotTex);
+                if (optionTex) GUI.DrawTexture(r, optionTex);
                 if (cost > 0)
                 {
                     var lv = avail ? lvTex[i] : lvOff[i];
