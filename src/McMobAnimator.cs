@@ -248,7 +248,7 @@ namespace SteveSurvivor {
         /// This converts model texels to rig units at 0.06 per texel, with y measured down from 24
         /// and x and z negated. For example, P(0,14,2) gives (0, 0.6, -0.12).
         /// </summary>
-        static Vector3 P(float px, float py, float pz) => new Vector3(-px, 24f - py, -pz) * 0.06f; // px texels top-down
+        static Vector3 P(float px, float py, float pz) => new Vector3(-px, 24f - py, -pz) * SteveModel.PX; // px texels top-down
 
         void WolfPose(float c0, float c1, HealthComponent hc) {
             bool tamed = mob && mob.tamed, angry = mob && mob.angry, sit = mob && mob.sitting;

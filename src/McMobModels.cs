@@ -14,7 +14,7 @@ namespace SteveSurvivor
             // Pivots are given in model units measured down from a head height of 24, so y is
             // flipped around 24 and x and z are negated, then scaled by 0.06. For example, the
             // pivot (-5, 2, 0) becomes (0.3, 1.32, 0).
-            go.transform.localPosition = new Vector3(-px, 24f - py, -pz) * 0.06f;
+            go.transform.localPosition = new Vector3(-px, 24f - py, -pz) * SteveModel.PX;
             if (b.Length > 0) AddMesh(go.transform, mat, tw, th, b);
             return go.transform;
         }
@@ -85,7 +85,7 @@ namespace SteveSurvivor
                         weapon.transform.SetParent(anim.armR, false);
                         // This offset is local to the arm pivot, not the 24-based part space, so
                         // -9.5 units places it down the 12-unit arm.
-                        weapon.transform.localPosition = new Vector3(0f, -9.5f, 0.5f) * 0.06f;
+                        weapon.transform.localPosition = new Vector3(0f, -9.5f, 0.5f) * SteveModel.PX;
                         weapon.transform.localRotation = SteveItems.BowRotation;
                         weapon.AddComponent<MeshFilter>().sharedMesh = bowMesh;
                         weapon.AddComponent<MeshRenderer>().sharedMaterial = bowMat;

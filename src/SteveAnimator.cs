@@ -125,16 +125,16 @@ namespace SteveSurvivor
             }
             // Rig offsets are in model pixels; 0.06 converts them to metres, so the sneak head
             // drop of -4.2 becomes about -0.25 m.
-            if (head) { head.localRotation = R(pitchA, yawA, 0f); head.localPosition = restHead + headOff * 0.06f; }
-            if (bodyPart) { bodyPart.localRotation = R(bodyP, bodyX, 0f); bodyPart.localPosition = restBody + bodyOff * 0.06f; }
+            if (head) { head.localRotation = R(pitchA, yawA, 0f); head.localPosition = restHead + headOff * SteveModel.PX; }
+            if (bodyPart) { bodyPart.localRotation = R(bodyP, bodyX, 0f); bodyPart.localPosition = restBody + bodyOff * SteveModel.PX; }
             if (armR) armR.localRotation = R(rArmX, rArmZ, idleZ);
             if (armL) armL.localRotation = R(lArmX, lArmZ, idleZL);
-            if (legR) { legR.localRotation = R(legRX, 0f, 0f); legR.localPosition = restLegR + legOff * 0.06f; }
-            if (legL) { legL.localRotation = R(legLX, 0f, 0f); legL.localPosition = restLegL + legOff * 0.06f; }
+            if (legR) { legR.localRotation = R(legRX, 0f, 0f); legR.localPosition = restLegR + legOff * SteveModel.PX; }
+            if (legL) { legL.localRotation = R(legLX, 0f, 0f); legL.localPosition = restLegL + legOff * SteveModel.PX; }
             // The shoulder positions turn with the body's yaw so the arms stay attached during a
             // swing.
-            if (armR) armR.localPosition = R(0f, bodyX, 0f) * restArmR + armOff * 0.06f;
-            if (armL) armL.localPosition = R(0f, bodyX, 0f) * restArmL + armOff * 0.06f;
+            if (armR) armR.localPosition = R(0f, bodyX, 0f) * restArmR + armOff * SteveModel.PX;
+            if (armL) armL.localPosition = R(0f, bodyX, 0f) * restArmL + armOff * SteveModel.PX;
             Transform rig = head ? head.parent : null;  // body + head + arms rotate together
             if (rig)
             {
@@ -149,7 +149,7 @@ namespace SteveSurvivor
                     float pitch = 0f;
                     if (body && body.inputBank) pitch = -Mathf.Asin(Mathf.Clamp(body.inputBank.aimDirection.y, -1f, 1f)) * Mathf.Rad2Deg;
                     Quaternion rot = Quaternion.Euler(f * (90f + pitch), 0f, 0f);
-                    Vector3 pivot = new Vector3(0f, 16f, 0f) * 0.06f;   // meters
+                    Vector3 pivot = new Vector3(0f, 16f, 0f) * SteveModel.PX;   // meters
                     rig.localRotation = rot;
                     // Offsetting by pivot - rot * pivot keeps the shoulder point fixed while the
                     // rig turns. At 90° the pivot (0, 0.96, 0) maps to about (0, 0, 0.96), so the
@@ -166,7 +166,7 @@ namespace SteveSurvivor
                 Transform want = shieldHeld ? armR : armL;
                 // Reparents only when the hand changes. SetParent with false keeps local values,
                 // so the pose is reset right after; x is mirrored for the left arm.
-                if (show && want && shield.parent != want) { shield.SetParent(want, false); shield.localPosition = new Vector3(shieldHeld ? 1 : -1, -7, 3) * 0.06f; shield.localRotation = Quaternion.identity; }
+                if (show && want && shield.parent != want) { shield.SetParent(want, false); shield.localPosition = new Vector3(shieldHeld ? 1 : -1, -7, 3) * SteveModel.PX; shield.localRotation = Quaternion.identity; }
             }
             // off-hand held item
             UpdateOffhand(shieldOff ? 0 : (offM != null ? offM.id : 0));
@@ -198,7 +198,7 @@ namespace SteveSurvivor
                     bool isBlock = m.kind == McKind.Block;
                     item.localScale = Vector3.one * (isBlock ? 0.32f : 1f);
                     item.localRotation = isBlock ? Quaternion.Euler(20f, 45f, 0f) : (m.use == "bow" ? SteveItems.BowRotation : Quaternion.Euler(0f, -90f, -45f));
-                    item.localPosition = isBlock ? new Vector3(1f, -11f, 2f) * 0.06f : new Vector3(1f, -9.5f, 0.5f) * 0.06f;
+                    item.localPosition = isBlock ? new Vector3(1f, -11f, 2f) * SteveModel.PX : new Vector3(1f, -9.5f, 0.5f) * SteveModel.PX;
                 }
                 else if (mr) mr.enabled = false;
             }
@@ -296,7 +296,7 @@ namespace SteveSurvivor
             bool blk = m.kind == McKind.Block;
             offItemT.localScale = Vector3.one * (blk ? 0.32f : 1f);
             offItemT.localRotation = blk ? Quaternion.Euler(20f, 45f, 0f) : Quaternion.Euler(0f, -90f, -45f);
-            offItemT.localPosition = blk ? new Vector3(-1f, -11f, 2f) * 0.06f : new Vector3(-1f, -9.5f, 0.5f) * 0.06f;
+            offItemT.localPosition = blk ? new Vector3(-1f, -11f, 2f) * SteveModel.PX : new Vector3(-1f, -9.5f, 0.5f) * SteveModel.PX;
         }
 
         // elytra wings: a pair of side panels on the torso that open and sweep back when gliding
@@ -321,8 +321,8 @@ namespace SteveSurvivor
             }
             wingL.localRotation = R(x, yaw, zSign);
             wingR.localRotation = R(x, -yaw, -zSign);
-            wingL.localPosition = new Vector3(-5f, 24f - back, -2f) * 0.06f;
-            wingR.localPosition = new Vector3(5f, 24f - back, -2f) * 0.06f;
+            wingL.localPosition = new Vector3(-5f, 24f - back, -2f) * SteveModel.PX;
+            wingR.localPosition = new Vector3(5f, 24f - back, -2f) * SteveModel.PX;
         }
 
         private Transform AddWing(Transform rig, bool left, Material mat)

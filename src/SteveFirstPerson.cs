@@ -148,7 +148,7 @@ namespace SteveSurvivor
                     item.localRotation = block ? Quaternion.Euler(20f, 45f, 0f)
                         : m.use == "bow" ? SteveItems.BowRotation : Quaternion.Euler(0f, -90f, -45f);
                     // Offsets are in model pixel units, scaled to metres by 0.06.
-                    item.localPosition = (block ? new Vector3(1f, -11f, 2f) : new Vector3(1f, -9.5f, 0.5f)) * 0.06f;
+                    item.localPosition = (block ? new Vector3(1f, -11f, 2f) : new Vector3(1f, -9.5f, 0.5f)) * SteveModel.PX;
                 }
             }
 

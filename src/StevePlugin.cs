@@ -410,7 +410,7 @@ namespace SteveSurvivor
                 part.transform.SetParent(rig.transform, false);
                 // The pivot is in skin pixels and 0.06 turns it into metres, so the head pivot at
                 // 24 px sits at 1.44 m and the 32 px tall figure stands 1.92 m.
-                part.transform.localPosition = pivot * 0.06f;
+                part.transform.localPosition = pivot * SteveModel.PX;
                 var vertices = new List<Vector3>();
                 var uvs = new List<Vector2>();
                 var triangles = new List<int>();
@@ -449,7 +449,7 @@ namespace SteveSurvivor
             heldItem.transform.SetParent(animator.armR, false);
             // The offset is in pixels from the right shoulder pivot: (1, -9.5, 0.5) × 0.06 =
             // (0.06, -0.57, 0.03) m.
-            heldItem.transform.localPosition = new Vector3(1f, -9.5f, 0.5f) * 0.06f;
+            heldItem.transform.localPosition = new Vector3(1f, -9.5f, 0.5f) * SteveModel.PX;
             heldItem.transform.localRotation = Quaternion.Euler(0f, -90f, -45f);
             heldItem.AddComponent<MeshFilter>();
             MeshRenderer heldRenderer = heldItem.AddComponent<MeshRenderer>();
@@ -476,7 +476,7 @@ namespace SteveSurvivor
                 GameObject shield = new GameObject("Shield");
                 shield.layer = model.layer;
                 shield.transform.SetParent(animator.armL, false);
-                shield.transform.localPosition = new Vector3(-1f, -7f, 3f) * 0.06f;
+                shield.transform.localPosition = new Vector3(-1f, -7f, 3f) * SteveModel.PX;
                 shield.transform.localRotation = Quaternion.identity;
                 shield.transform.localScale = Vector3.one * 0.8f;
                 shield.AddComponent<MeshFilter>().sharedMesh = SteveModel.ShieldMesh();
