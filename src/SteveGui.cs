@@ -280,7 +280,7 @@ namespace SteveSurvivor
             McStack hoverStack = McStack.None;
 
             // ---- hitboxes + estados ----
-            for (int i = 0; i < 36; i++)
+            for (int i = 0; i < SteveInventory.Size; i++)
             {
                 Rect r = Slot(SlotPos(i));
                 if (r.Contains(mouse)) { hoverIdx = i; hoverStack = inv.slots[i]; Hi(r); }
@@ -446,7 +446,7 @@ namespace SteveSurvivor
             Vector2 mouse = e.mousePosition;
             int hover = -1;
             McStack hoverStack = McStack.None;
-            for (int i = 0; i < 36; i++)
+            for (int i = 0; i < SteveInventory.Size; i++)
             {
                 Rect r = Slot(SlotPos(i));
                 if (r.Contains(mouse)) { hover = i; hoverStack = inv.slots[i]; }
@@ -545,7 +545,7 @@ namespace SteveSurvivor
                 // and 9-35 goes to the hotbar. Whatever does not fit stays in the source slot.
                 if (inventory)                                   // exatamente a outra metade (9-35 / 0-8)
                 {
-                    int from = slot < 9 ? 9 : 0, to = slot < 9 ? 36 : 9;
+                    int from = slot < 9 ? 9 : 0, to = slot < 9 ? SteveInventory.Size : 9;
                     left = Insert(st, from, to);
                 }
                 else left = inv.Add(st);                        // caixa -> inventario inteiro
@@ -1015,7 +1015,7 @@ namespace SteveSurvivor
         int DrawInvSlots(float x0, float y0, float s, Vector2 mouse, ref McStack hoverStack)
         {
             int hover = -1;
-            for (int i = 0; i < 36; i++)
+            for (int i = 0; i < SteveInventory.Size; i++)
             {
                 Vector2 p = SlotPos(i);
                 Rect r = new Rect(x0 + p.x * s, y0 + p.y * s, 16 * s, 16 * s);

@@ -229,7 +229,7 @@ namespace SteveSurvivor
             bool flame = SteveEnchant.Level(ench, "flame") > 0;
             bool infinity = SteveEnchant.Level(ench, "infinity") > 0;
             if (!infinity)
-                for (int i = 0; i < 36; i++)
+                for (int i = 0; i < SteveInventory.Size; i++)
                     if (inv.slots[i].id == arrow) { inv.Take(i, 1); break; }
             var ray = GetAimRay();
             var dir = ray.direction.normalized;
