@@ -82,15 +82,15 @@ namespace SteveSurvivor
             void Sat(string key, float value) { var it = Get(key); if (it != null) it.saturation = value; }
 
             // ---------- tools ----------
-            var tiers3 = new[] { "wooden_sword", "golden_sword", "stone_sword", "iron_sword", "diamond_sword", "netherite_sword" };
-            for (var i = 0; i < tiers3.Length; i++)
+            var swordKeys = new[] { "wooden_sword", "golden_sword", "stone_sword", "iron_sword", "diamond_sword", "netherite_sword" };
+            for (var i = 0; i < swordKeys.Length; i++)
             {
                 // Relies on SteveItems.Swords having at least six entries in the same tier order
-                // as tiers3.
-                var it = Add(tiers3[i], SteveItems.Swords[i].name, SteveItems.Swords[i].file, McKind.Sword, 1);
+                // as swordKeys.
+                var it = Add(swordKeys[i], SteveItems.Swords[i].name, SteveItems.Swords[i].file, McKind.Sword, 1);
                 // 1 / 1.6 swings per second = 0.625 s between hits.
-                it.swordTier = i; it.toolType = "sword"; it.damage = SteveItems.Swords[i].damage; it.cooldown = 0.625f;  // 1.6 swings per second
-                // Mining level by tier in tiers3 order: wooden 0, golden 0, stone 1, iron 2,
+                it.swordTier = i; it.toolType = "sword"; it.damage = SteveItems.Swords[i].damage; it.cooldown = SteveItems.SwordCooldown;  // 1.6 swings per second
+                // Mining level by tier in swordKeys order: wooden 0, golden 0, stone 1, iron 2,
                 // diamond 3, netherite 4.
                 it.miningLevel = new[] { 0, 0, 1, 2, 3, 4 }[i];
             }
