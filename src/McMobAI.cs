@@ -622,7 +622,7 @@ namespace SteveSurvivor
 			// Spread of up to 0.03 on a unit direction, renormalized below.
 			toward = toward.normalized + UnityEngine.Random.insideUnitSphere * 0.03f;
 			var fireDirection = toward.normalized;
-			SteveShots.Shoot(characterBody, 0, origin, fireDirection * 30f, false, damageStat, 0);
+			SteveShots.Shoot(characterBody, SteveShots.Arrow, origin, fireDirection * 30f, false, damageStat, 0);
 		}
 
 		public override void OnExit()

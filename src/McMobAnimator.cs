@@ -212,7 +212,7 @@ namespace SteveSurvivor {
                         legs[2].localRotation = Rzyx(c1, 0, 0);
                         legs[3].localRotation = Rzyx(c0, 0, 0);
                     }
-                    float fuse = mob && mob.fuseStart >= 0f ? Mathf.Clamp01((Time.time - mob.fuseStart) / 1.5f) : 0f;
+                    float fuse = mob && mob.fuseStart >= 0f ? Mathf.Clamp01((Time.time - mob.fuseStart) / McMobFuse.FuseTime) : 0f;
                     // The jitter is up to 1% at full fuse. X and Z are multiplied by it and Y is
                     // divided, which keeps the volume roughly constant.
                     float j = 1f + Mathf.Sin(fuse * 100f) * fuse * 0.01f;

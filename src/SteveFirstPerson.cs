@@ -90,7 +90,7 @@ namespace SteveSurvivor
         void ShowModel(bool show)
         {
             Transform model = body && body.modelLocator ? body.modelLocator.modelTransform : null;
-            Transform rig = model ? model.Find("SteveRig") : null;
+            Transform rig = model ? model.Find(StevePlugin.RigName) : null;
             if (!rig) return;
             hidden.Clear();
             foreach (Renderer r in rig.GetComponentsInChildren<Renderer>(true)) hidden.Add(r);
@@ -201,7 +201,7 @@ namespace SteveSurvivor
             if (view && view.transform.parent == cam.transform) return;
             if (view) Destroy(view);
             Transform model = body && body.modelLocator ? body.modelLocator.modelTransform : null;
-            Transform rig = model ? model.Find("SteveRig") : null;
+            Transform rig = model ? model.Find(StevePlugin.RigName) : null;
             Transform armSrc = rig ? rig.Find("ArmR/ArmRMesh") : null;
 
             view = new GameObject("SteveHand");
