@@ -39,7 +39,7 @@ namespace SteveSurvivor
 		{
 			body = GetComponent<CharacterBody>();
 			mob = GetComponent<McMob>();
-			def = (bool)mob ? mob.Def : null;
+			def = mob ? mob.Def : null;
 			weapon = EntityStateMachine.FindByCustomName(gameObject, "Weapon");
 			// The first attack waits a second after spawn.
 			nextAttack = Time.time + 1f;
@@ -83,7 +83,7 @@ namespace SteveSurvivor
 			var motor = body.characterMotor;
 			var jump = false;
 			// Jump a step that is in the way: a world ray from just above the feet along the direction of travel.
-			if ((bool)motor && motor.isGrounded && move.sqrMagnitude > 0.01f)
+			if (motor && motor.isGrounded && move.sqrMagnitude > 0.01f)
 			{
 				// The ray starts 0.45 above the feet and reaches 1.1 ahead, so flat ground never
 				// triggers a jump.
@@ -105,7 +105,7 @@ namespace SteveSurvivor
 			input.sprint.PushState(sprint);
 			// A falling chicken is held to at most 3 m/s downward. Rising and ground movement are
 			// untouched.
-			if (mob.kind == McMobKind.Chicken && (bool)motor && !motor.isGrounded && motor.velocity.y < -3f)
+			if (mob.kind == McMobKind.Chicken && motor && !motor.isGrounded && motor.velocity.y < -3f)
 			{
 				var v = motor.velocity;
 				v.y = -3f;
@@ -597,8 +597,7 @@ namespace SteveSurvivor
 				{
 					continue;
 				}
-				var d = b.corePosition - characterBody.corePosition;
-				var dist = d.magnitude;
+				var dist = (b.corePosition - characterBody.corePosition).magnitude;
 				if (dist >= bestDist)
 				{
 					continue;

@@ -48,8 +48,8 @@ namespace SteveSurvivor
                 if (sc.sneaking) args.moveSpeedTotalMult *= 0.3f; // agachado: anda bem mais devagar
                 if (sc.noSprint && body.isSprinting) args.moveSpeedTotalMult /= Mathf.Max(1f, body.sprintingSpeedMultiplier); // sem corrida: desfaz o bonus de correr
                 if (sc.armorEnch != null)
-                    foreach (string seriel in sc.armorEnch)
-                        args.armorAdd += SteveEnchant.Level(seriel, "protection") * 3f; // Protecao: 3 de armadura por nivel
+                    foreach (string ench in sc.armorEnch)
+                        args.armorAdd += SteveEnchant.Level(ench, "protection") * 3f; // Protecao: 3 de armadura por nivel
                 if (sc.armorIds == null) return;
                 int pontos = 0;
                 float resist = 0f;
@@ -57,7 +57,7 @@ namespace SteveSurvivor
                 {
                     var it = McItems.Get(id);
                     if (it == null) continue;
-                    pontos += (int)it.armorPoints;
+                    pontos += it.armorPoints;
                     resist += it.toughness;
                 }
                 args.armorAdd += pontos * ArmorPerPoint + resist * 2f;
