@@ -382,20 +382,20 @@ namespace SteveSurvivor
 
         public static void ClientSet(Vector3Int c, short id, byte fx)
         {
-            (short, GameObject) old;
+            (short id, GameObject obj) old;
             if (client.TryGetValue(c, out old))
             {
                 // A silent resend of the same id onto a live object does nothing, so resyncs do
                 // not rebuild blocks.
-                if (fx == 0 && old.Item1 == id && old.Item2) return;
-                if (fx == 1) BreakFx(c, old.Item1);
+                if (fx == 0 && old.id == id && old.obj) return;
+                if (fx == 1) BreakFx(c, old.id);
                 if (fx == 3)
                 {
-                    var om = McItems.Get(old.Item1);
+                    var om = McItems.Get(old.id);
                     SteveFx.Burst(om?.tex ?? "particle_generic_0.png", Center(c), 3,
                         4f, .7f, .14f, om?.tint ?? Color.white, 9f, B * .4f);
                 }
-                if (old.Item2) UnityEngine.Object.Destroy(old.Item2); client.Remove(c);
+                if (old.obj) UnityEngine.Object.Destroy(old.obj); client.Remove(c);
             }
             // Id 0 is air: the cell stays empty.
             if (id == 0) return;

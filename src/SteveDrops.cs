@@ -104,10 +104,10 @@ namespace SteveSurvivor
             {
                 if (UnityEngine.Random.value > DropChance && !(body.isBoss || body.isChampion)) continue;
                 var pick = Roll(body.isBoss || body.isChampion || body.isElite);
-                var item = McItems.Get(pick.Item1);
+                var item = McItems.Get(pick.id);
                 if (item == null) continue;
                 var vel = new Vector3(UnityEngine.Random.Range(-2f, 2f), UnityEngine.Random.Range(4f, 6f), UnityEngine.Random.Range(-2f, 2f));
-                ServerSpawn(item.id, UnityEngine.Random.Range(pick.Item3, pick.Item4 + 1), body.corePosition, vel, NetworkInstanceId.Invalid);
+                ServerSpawn(item.id, UnityEngine.Random.Range(pick.min, pick.max + 1), body.corePosition, vel, NetworkInstanceId.Invalid);
             }
         }
 
@@ -131,9 +131,9 @@ namespace SteveSurvivor
             if (!NetworkServer.active || count <= 0) return;
             if (stuck) // found arrow: no flight, embed where the arrow hit
             {
-                uint us = nextUid++;
-                server[us] = new Drop { item = item, count = count, land = pos, born = Time.time - PickDelay, thrower = NetworkInstanceId.Invalid, ench = ench };
-                new MsgDrop { uid = us, item = item, count = (byte)Mathf.Min(count, 255), pos = pos, land = pos, stuck = true, rot = rot }.Send(NetworkDestination.Clients);
+                uint stuckUid = nextUid++;
+                server[stuckUid] = new Drop { item = item, count = count, land = pos, born = Time.time - PickDelay, thrower = NetworkInstanceId.Invalid, ench = ench };
+                new MsgDrop { uid = stuckUid, item = item, count = (byte)Mathf.Min(count, 255), pos = pos, land = pos, stuck = true, rot = rot }.Send(NetworkDestination.Clients);
                 return;
             }
             // Ballistic sweep of up to 4 seconds: stop at the first solid (ramp/curb/ground).
@@ -142,7 +142,7 @@ namespace SteveSurvivor
             {
                 v += Vector3.down * 25f * 0.02f;
                 var next = p + v * 0.02f;
-                if (Physics.Linecast(p, next, out var hit, (int)RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                if (Physics.Linecast(p, next, out var hit, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 { land = hit.point + Vector3.up * 0.15f; break; }
                 p = next; land = p;
             }
