@@ -54,8 +54,7 @@ namespace SteveSurvivor {
                 if (r.transform == item) continue;
                 // Collars are hidden and never tinted. WolfPose shows them only while tamed.
                 if (r.name == "Collar") { collars.Add(r.gameObject); r.gameObject.SetActive(false); continue; }
-                Material m = r.material; // per-instance (so the hurt red tint stays local)
-                mats.Add(m);
+                mats.Add(r.material); // per-instance (so the hurt red tint stays local)
             }
             // The first ambient sound comes 3–15 s after spawn, and later ones come every 8–25 s.
             nextSay = Time.time + Random.Range(3f, 15f);
@@ -282,8 +281,8 @@ namespace SteveSurvivor {
             }
             float hp = hc ? hc.combinedHealthFraction : 1f;
             // angry: nearly upright; tame: raises with health; wild: fixed low tilt
-            float tilF = angry ? Mathf.PI / 2f * 0.98f : tamed ? (0.55f - (1f - hp) * 0.4f) * Mathf.PI : Mathf.PI * 0.2f;
-            tail.localRotation = Rzyx(tilF, 0f, 0f);
+            float tailPitch = angry ? Mathf.PI / 2f * 0.98f : tamed ? (0.55f - (1f - hp) * 0.4f) * Mathf.PI : Mathf.PI * 0.2f;
+            tail.localRotation = Rzyx(tailPitch, 0f, 0f);
         }
 
         void Legs(float c0, float c1) {

@@ -151,8 +151,7 @@ namespace SteveSurvivor
                 // c is 1..8 plus shelves/2 plus 0..shelves. With 15 shelves that is 8..30, and
                 // slot 2 is then at least 30.
                 int c = rng.Next(1, 9) + (shelves >> 1) + rng.Next(0, shelves + 1);
-                int cost = slot == 0 ? Mathf.Max(c / 3, 1) : slot == 1 ? c * 2 / 3 + 1 : Mathf.Max(c, shelves * 2);
-                costs[slot] = cost;
+                costs[slot] = slot == 0 ? Mathf.Max(c / 3, 1) : slot == 1 ? c * 2 / 3 + 1 : Mathf.Max(c, shelves * 2);
                 // Slot n needs a cost of at least n+1. With no shelves a roll of c=1 gives costs
                 // 1, 0, 0.
                 if (costs[slot] < slot + 1) costs[slot] = 0;

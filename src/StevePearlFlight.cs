@@ -51,8 +51,7 @@ namespace SteveSurvivor
             {
                 // After a timeout there is no collider, so it uses next. On a hit, 0.6 along the
                 // normal keeps the owner out of the surface.
-                Vector3 land = hit.collider ? hit.point + hit.normal * 0.6f : next;
-                Land(land);
+                Land(hit.collider ? hit.point + hit.normal * 0.6f : next);
             }
             else transform.position = next;
         }

@@ -215,7 +215,7 @@ namespace SteveSurvivor
             var all = new List<byte>();
             foreach (var p in parts) all.AddRange(p);
             pending.Remove(body);
-            Texture2D tex = Decode(all.ToArray(), out bool s);
+            Texture2D tex = Decode(all.ToArray(), out _);
             if (tex && Remote.TryGetValue(body, out var old) && old.tex) Object.Destroy(old.tex);
             if (tex) Remote[body] = (tex, slim, version);
         }

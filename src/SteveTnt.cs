@@ -45,8 +45,7 @@ namespace SteveSurvivor
 
         private void Update()
         {
-            float dt = Time.deltaTime;
-            age += dt;
+            age += Time.deltaTime;
             // small hop that decays over the first half second
             float hop = age < 0.5f ? Mathf.Sin(age / 0.5f * Mathf.PI) * 0.25f : 0f;
             transform.position = basePos + Vector3.up * hop;
