@@ -63,7 +63,7 @@ namespace SteveSurvivor
             limbAmount = Mathf.Lerp(limbAmount, tgt, 1f - Mathf.Exp(-dt * 12f));
             limbSwing += spd * dt * 1.6f;
             // Minecraft bipedal rotations.
-            float cos = limbSwing * 0.6662f, a = limbAmount;
+            float walkPhase = limbSwing * 0.6662f, a = limbAmount;
             float yawA = 0f, pitchA = 0f;
             if (body && body.inputBank)
             {
@@ -80,10 +80,10 @@ namespace SteveSurvivor
             bool shieldHeld = heldM != null && heldM.use == "shield";          // shield in fist
             bool shieldOff = !shieldHeld && offM != null && offM.use == "shield"; // mirrored: handle up
             if (glide) pitchA = -Mathf.Deg2Rad * 45f;   // head levels out, arms reach forward
-            float rArmX = Mathf.Cos(cos + Mathf.PI) * 2f * a * 0.5f, lArmX = Mathf.Cos(cos) * 2f * a * 0.5f;
+            float rArmX = Mathf.Cos(walkPhase + Mathf.PI) * 2f * a * 0.5f, lArmX = Mathf.Cos(walkPhase) * 2f * a * 0.5f;
             float rArmZ = 0f, lArmZ = 0f, idleZ = Mathf.Cos(age * 0.09f) * 0.05f + 0.05f, idleZL = -(Mathf.Cos(age * 0.09f) * 0.05f + 0.05f);
             rArmX += Mathf.Sin(age * 0.067f) * 0.05f; lArmX -= Mathf.Sin(age * 0.067f) * 0.05f;
-            float legRX = Mathf.Cos(cos) * 1.4f * a, legLX = Mathf.Cos(cos + Mathf.PI) * 1.4f * a;
+            float legRX = Mathf.Cos(walkPhase) * 1.4f * a, legLX = Mathf.Cos(walkPhase + Mathf.PI) * 1.4f * a;
             if (glide) { legRX = 0f; legLX = 0f; }
             else if (!grounded) { legRX = 0.25f; legLX = -0.25f; }   // airborne: legs drift back
             float bodyX = 0f;
@@ -102,9 +102,9 @@ namespace SteveSurvivor
                 // Ease-out quartic: the chop moves fast at first and settles near the end of the
                 // swing.
                 float armX = 1f - swP; armX = 1f - armX * armX * armX * armX;
-                // a2 makes the chop deeper the further the player aims down.
-                float a1 = Mathf.Sin(armX * Mathf.PI), a2 = Mathf.Sin(swP * Mathf.PI) * -(pitchA - 0.7f) * 0.75f;
-                rArmX -= a1 * 1.2f + a2;
+                // aimChop makes the chop deeper the further the player aims down.
+                float chop = Mathf.Sin(armX * Mathf.PI), aimChop = Mathf.Sin(swP * Mathf.PI) * -(pitchA - 0.7f) * 0.75f;
+                rArmX -= chop * 1.2f + aimChop;
                 rArmZ += bodyX * 2f;
                 idleZ += Mathf.Sin(swP * Mathf.PI) * 0.4f;
             }
@@ -171,27 +171,26 @@ namespace SteveSurvivor
             // off-hand held item
             UpdateOffhand(shieldOff ? 0 : (offM != null ? offM.id : 0));
             // held item in right hand — follows the inventory slot wielded (ctrl.heldId) and swaps on change.
-            int selWanted = ctrl ? ctrl.heldId : (model && !model.body ? SteveInventory.FirstKitTool() : 0);
-            int want_ = selWanted;
+            int wantId = ctrl ? ctrl.heldId : (model && !model.body ? SteveInventory.FirstKitTool() : 0);
             // A shield in the main hand hides the held item, because the shield object stands in
             // for it.
-            if (shieldHeld) want_ = 0;
+            if (shieldHeld) wantId = 0;
             int phase = -1;
             if (drawing) { float bt = Time.time - ctrl.bowDraw; phase = bt < 0.65f ? 0 : (bt < 0.9f ? 1 : 2); }
             // Packs the item id and bow phase into one value; phase is -1 to 2, so phase + 1 fills
             // 0 to 3. For example, id 5 at phase 1 gives 22. The mesh is rebuilt only when this
             // value changes, and the initial shownItem of -1 forces the first build.
-            int code = want_ * 4 + phase + 1;
+            int code = wantId * 4 + phase + 1;
             if (item && code != shownItem)
             {
                 shownItem = code;
                 MeshFilter mf = item.GetComponent<MeshFilter>(); MeshRenderer mr = item.GetComponent<MeshRenderer>();
-                McItem m = McItems.Get(want_);
+                McItem m = McItems.Get(wantId);
                 Mesh resM = null; Material resMat = null;
                 // While drawing, the bow uses its pulling texture for the current phase. Either
                 // branch requires a known item.
                 bool ok = m != null && (phase >= 0 ? SteveItems.Get("item_bow_pulling_" + phase + ".png", out resM, out resMat)
-                                                   : McItems.Visual(want_, out resM, out resMat));
+                                                   : McItems.Visual(wantId, out resM, out resMat));
                 if (ok)
                 {
                     if (mf) mf.sharedMesh = resM; if (mr) { mr.sharedMaterial = resMat; mr.enabled = true; }
@@ -304,7 +303,7 @@ namespace SteveSurvivor
         private void UpdateWings(bool sneak, bool glide)
         {
             if (!wingL || !wingR) return;
-            float x = 15f * Mathf.Deg2Rad, zSign = -15f * Mathf.Deg2Rad, yaw = 0f, back = 0f;
+            float x = 15f * Mathf.Deg2Rad, z = -15f * Mathf.Deg2Rad, yaw = 0f, back = 0f;
             if (glide)
             {
                 float dive = 1f;
@@ -313,14 +312,14 @@ namespace SteveSurvivor
                 // 0.595 and dive ≈ 0.405.
                 if (vel3.y < 0f && vel3.sqrMagnitude > 0.01f) dive = 1f - Mathf.Pow(-vel3.normalized.y, 1.5f);
                 x = dive * 20f * Mathf.Deg2Rad + (1f - dive) * x;
-                zSign = dive * -90f * Mathf.Deg2Rad + (1f - dive) * zSign;
+                z = dive * -90f * Mathf.Deg2Rad + (1f - dive) * z;
             }
             else if (sneak)
             {
-                x = 40f * Mathf.Deg2Rad; zSign = -45f * Mathf.Deg2Rad; back = 3f; yaw = 5f * Mathf.Deg2Rad;
+                x = 40f * Mathf.Deg2Rad; z = -45f * Mathf.Deg2Rad; back = 3f; yaw = 5f * Mathf.Deg2Rad;
             }
-            wingL.localRotation = R(x, yaw, zSign);
-            wingR.localRotation = R(x, -yaw, -zSign);
+            wingL.localRotation = R(x, yaw, z);
+            wingR.localRotation = R(x, -yaw, -z);
             wingL.localPosition = new Vector3(-5f, 24f - back, -2f) * SteveModel.PX;
             wingR.localPosition = new Vector3(5f, 24f - back, -2f) * SteveModel.PX;
         }

@@ -90,9 +90,9 @@ namespace SteveSurvivor
                 damageType = DamageType.Generic | (fireAspect > 0 ? DamageType.IgniteOnHit : 0),
                 hitCallback = (BulletAttack b, ref BulletAttack.BulletHit hit) =>
                 {
-                    bool heal = BulletAttack.defaultHitCallback(b, ref hit);
+                    bool result = BulletAttack.defaultHitCallback(b, ref hit);
                     if (hit.hitHurtBox) { hitSomething = true; hitPoint = hit.point; }
-                    return heal;
+                    return result;
                 }
             };
             bullet.damageType.damageSource = DamageSource.Primary;

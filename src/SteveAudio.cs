@@ -62,11 +62,11 @@ namespace SteveSurvivor
 
                     // several aliases per take so back-to-back plays don't cut
                     // each other off
-                    const int workers = 3;
+                    const int aliasesPerTake = 3;
                     Voice v = new Voice();
-                    v.aliases = new string[workers];
+                    v.aliases = new string[aliasesPerTake];
                     bool ok = true;
-                    for (int w = 0; ok && w < workers; w++)
+                    for (int w = 0; ok && w < aliasesPerTake; w++)
                     {
                         // One counter numbers every alias in this Init call, so alias names never
                         // repeat across files; it advances even when an open fails.

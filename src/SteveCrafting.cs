@@ -30,9 +30,9 @@ namespace SteveSurvivor
                 if (p.Length < 4) continue;
                 if (p[0] == "smelt")
                 {
-                    short res0 = McItems.Id(p[1]);
-                    if (res0 == 0) continue;
-                    foreach (var toks in p[3].Split('|')) { short inp = McItems.Id(toks); if (inp != 0) Smelt[inp] = res0; }
+                    short smelted = McItems.Id(p[1]);
+                    if (smelted == 0) continue;
+                    foreach (var key in p[3].Split('|')) { short inp = McItems.Id(key); if (inp != 0) Smelt[inp] = smelted; }
                     continue;
                 }
                 var r = new Recipe { shaped = p[0] == "shaped", result = McItems.Id(p[1]) };
@@ -49,7 +49,7 @@ namespace SteveSurvivor
                 {
                     if (p[i] == "-") { cs.Add(null); continue; }
                     var set = new HashSet<short>();
-                    foreach (var toks in p[i].Split('|')) { short id = McItems.Id(toks); if (id != 0) set.Add(id); }
+                    foreach (var key in p[i].Split('|')) { short id = McItems.Id(key); if (id != 0) set.Add(id); }
                     if (set.Count == 0) ok = false;
                     cs.Add(set);
                 }

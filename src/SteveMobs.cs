@@ -126,10 +126,10 @@ namespace SteveSurvivor
             // Strip the base skin controller and hide the base renderers;
             // McMobModels draws our blocky mesh instead.
             var model = prefab.GetComponent<ModelLocator>().modelTransform.gameObject;
-            var mscDead = model.GetComponent<ModelSkinController>();
+            var skinController = model.GetComponent<ModelSkinController>();
             // DestroyImmediate, so the component is gone from the prefab before it is registered
             // and cloned at spawn.
-            if (mscDead) UnityEngine.Object.DestroyImmediate(mscDead);
+            if (skinController) UnityEngine.Object.DestroyImmediate(skinController);
             // no base footstep sounds
             foreach (var fs in model.GetComponents<FootstepHandler>())
                 UnityEngine.Object.DestroyImmediate(fs);
