@@ -101,9 +101,9 @@ namespace SteveSurvivor
                 rArmZ += bodyX; lArmZ += bodyX; lArmX += bodyX;
                 // Ease-out quartic: the chop moves fast at first and settles near the end of the
                 // swing.
-                float armX = 1f - swP; armX = 1f - armX * armX * armX * armX;
+                float eased = 1f - swP; eased = 1f - eased * eased * eased * eased;
                 // aimChop makes the chop deeper the further the player aims down.
-                float chop = Mathf.Sin(armX * Mathf.PI), aimChop = Mathf.Sin(swP * Mathf.PI) * -(pitchA - 0.7f) * 0.75f;
+                float chop = Mathf.Sin(eased * Mathf.PI), aimChop = Mathf.Sin(swP * Mathf.PI) * -(pitchA - 0.7f) * 0.75f;
                 rArmX -= chop * 1.2f + aimChop;
                 rArmZ += bodyX * 2f;
                 idleZ += Mathf.Sin(swP * Mathf.PI) * 0.4f;

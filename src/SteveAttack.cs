@@ -61,8 +61,7 @@ namespace SteveSurvivor
 
             float damage = dmg * SteveItems.DamagePerPoint * (0.2f + ch * ch * 0.8f)
                          * (critHit ? 1.5f : 1f);
-            var ray = GetAimRay();
-            var dir = ray.direction;
+            var dir = GetAimRay().direction;
             var origin = characterBody.corePosition;
             Vector3 hitPoint = origin + dir * 2f; // default: the swing end, in front of you
             bool hitSomething = false;

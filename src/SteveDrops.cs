@@ -76,7 +76,7 @@ namespace SteveSurvivor
                 var b = pcmc && pcmc.master ? pcmc.master.GetBody() : null;
                 if (b && b.bodyIndex == steveIdx) return true;
                 // Without a body yet, fall back to the master's body prefab name.
-                if (pcmc && pcmc.master && pcmc.master.bodyPrefab) { var n = pcmc.master.bodyPrefab.name; if (n.StartsWith("SteveBody")) return true; }
+                if (pcmc && pcmc.master && pcmc.master.bodyPrefab) { if (pcmc.master.bodyPrefab.name.StartsWith("SteveBody")) return true; }
             }
             return false;
         }
